@@ -690,6 +690,8 @@ namespace UnityEngine
 
         public float grayscale { get { return 0.299f * r + 0.587f * g + 0.114f * b; } }
         public float maxColorComponent { get { return Math.Max(Math.Max(r, g), b); } }
+        public Color linear { get { return new Color(Lin(r), Lin(g), Lin(b), a); } }
+        static float Lin(float c) { return c <= 0.04045f ? c / 12.92f : (float)Math.Pow((c + 0.055) / 1.055, 2.4); }
 
         public static Color Lerp(Color a, Color b, float t) { t = Mathf.Clamp01(t); return LerpUnclamped(a, b, t); }
         public static Color LerpUnclamped(Color a, Color b, float t) { return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t); }

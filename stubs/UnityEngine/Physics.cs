@@ -173,6 +173,8 @@ namespace UnityEngine
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 
+    public enum ParticleSystemShapeType { Sphere, Hemisphere, Cone, Box }
+
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
 
     /// <summary>Particles are only kept: what was emitted or set, aged by nothing.</summary>
@@ -248,6 +250,7 @@ namespace UnityEngine
         public struct MinMaxCurve
         {
             public float constant { get; set; }
+            public float constantMax { get { return constant; } set { constant = value; } }
             public MinMaxCurve(float constant) { this.constant = constant; }
             public static implicit operator MinMaxCurve(float constant) { return new MinMaxCurve(constant); }
         }
@@ -259,6 +262,33 @@ namespace UnityEngine
             public static implicit operator MinMaxGradient(Color color) { return new MinMaxGradient(color); }
         }
 
+        public class ShapeModule
+        {
+            public ParticleSystemShapeType shapeType { get; set; } = ParticleSystemShapeType.Cone;
+            public float radius { get; set; } = 1f;
+        }
+
+        public class ForceOverLifetimeModule
+        {
+            public bool enabled { get; set; }
+            public ParticleSystemSimulationSpace space { get; set; }
+            public MinMaxCurve x { get; set; }
+            public MinMaxCurve y { get; set; }
+            public MinMaxCurve z { get; set; }
+        }
+
+        public class LimitVelocityOverLifetimeModule
+        {
+            public bool enabled { get; set; }
+            public MinMaxCurve limit { get; set; } = 1f;
+            public float dampen { get; set; }
+            public MinMaxCurve drag { get; set; }
+            public bool multiplyDragByParticleSize { get; set; } = true;
+        }
+
+        public ShapeModule shape { get; } = new ShapeModule();
+        public ForceOverLifetimeModule forceOverLifetime { get; } = new ForceOverLifetimeModule();
+        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime { get; } = new LimitVelocityOverLifetimeModule();
         public EmissionModule emission { get { return new EmissionModule { system = this }; } }
         public MainModule main { get { return new MainModule { system = this }; } }
         public int particleCount { get { return particles.Count; } }

@@ -517,6 +517,7 @@ namespace UnityEngine
         public Bounds bounds { get { return new Bounds(transform.position, Vector3.zero); } }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
+        public bool forceRenderingOff { get; set; }
         public int sortingOrder { get; set; }
 
         public void SetPropertyBlock(MaterialPropertyBlock properties)
