@@ -6,6 +6,7 @@ using UnityEngine;
 public class FXObject : MonoBehaviour
 {
     public GameObject effectObj;
+    public List<ParticleSystem> systems = new List<ParticleSystem>();
 }
 
 public class FXMonger : MonoBehaviour
@@ -25,6 +26,7 @@ public class FXMonger : MonoBehaviour
         fx.SetActive(true);
         FXObject o = fx.AddComponent<FXObject>();
         o.effectObj = fx;
+        o.systems.AddRange(fx.GetComponentsInChildren<ParticleSystem>(true));
         fetch.explosionObjects.Add(o);
     }
 }
@@ -53,13 +55,14 @@ public class DestructibleBuilding : MonoBehaviour
     [System.Serializable]
     public class CollapsibleObject
     {
-        public GameObject collapseObject, replacementObject, SecondaryFXPrefab;
+        public GameObject collapseObject, replacementObject;
+        public VFXSequencer SecondaryFXPrefab;
         public float collapseDuration = 5, replaceDelay = 2;
     }
 
     public string id = "";
     public CollapsibleObject[] CollapsibleObjects = new CollapsibleObject[0];
-    public GameObject DemolitionFXPrefab;
+    public VFXSequencer DemolitionFXPrefab;
     public bool IsDestroyed { get; private set; }
 
     /// <summary>Collapses the building: the game announces it, then swaps each piece for its ruin.</summary>
@@ -74,4 +77,17 @@ public class DestructibleBuilding : MonoBehaviour
             if (c.replacementObject != null) c.replacementObject.SetActive(true);
         }
     }
+}
+
+public class VFXSequencer : MonoBehaviour
+{
+    [System.Serializable]
+    public class SequenceFX { public ParticleSystem particleSystem; }
+    public List<SequenceFX> FXList = new List<SequenceFX>();
+}
+
+public class SpaceCenter : MonoBehaviour
+{
+    public static SpaceCenter Instance;
+    void Awake() { Instance = this; }
 }

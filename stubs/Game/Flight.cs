@@ -56,6 +56,7 @@ public class Vessel : MonoBehaviour
     public bool LandedOrSplashed { get { return Landed || Splashed; } }
     public Vector3d CoMD { get { return transform.position; } }
     public Vector3 CoM { get { return transform.position; } }
+    public Vector3d GetWorldPos3D() { return transform.position; }
 
     public List<T> FindPartModulesImplementing<T>() where T : class
     {
@@ -83,6 +84,8 @@ public class Part : MonoBehaviour
         return found;
     }
 
+    public List<T> FindModelComponents<T>() where T : Component { return new List<T>(GetComponentsInChildren<T>(true)); }
+
     /// <summary>Stub only: adds a module to this part, as the part loader would.</summary>
     public T AddModule<T>() where T : PartModule
     {
@@ -92,7 +95,8 @@ public class Part : MonoBehaviour
     }
 }
 
-public class PartResource { public string resourceName; public double amount, maxAmount; }
+public class PartResourceDefinition { public string name; public float density = 0.005f; }
+public class PartResource { public string resourceName; public double amount, maxAmount; public PartResourceDefinition info = new PartResourceDefinition(); }
 public class PartResourceList : List<PartResource> { }
 
 public class PartModule : MonoBehaviour
@@ -108,6 +112,8 @@ public class ModuleEngines : PartModule
     public float finalThrust, maxThrust = 100, currentThrottle, requestedThrottle, atmosphereCurveIsp;
     public bool EngineIgnited, flameout, isOperational = true;
     public List<Transform> thrustTransforms = new List<Transform>();
+    public List<float> thrustTransformMultipliers = new List<float>();
+    public float realIsp = 300;
     public string thrustVectorTransformName = "thrustTransform";
     public float normalizedThrustOutput { get { return maxThrust > 0 ? finalThrust / maxThrust : 0; } }
     public float GetCurrentThrust() { return finalThrust; }
@@ -171,3 +177,6 @@ public static class FlightDriver
 {
     public static bool Pause;
 }
+
+/// <summary>A terrain quad of a world's surface.</summary>
+public class PQ : MonoBehaviour { }

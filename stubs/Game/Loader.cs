@@ -143,6 +143,11 @@ public class ConfigNode
     public ConfigNode GetNode(string name) { return nodes.Find(n => n.name == name); }
     public ConfigNode[] GetNodes(string name) { return nodes.FindAll(n => n.name == name).ToArray(); }
     public string GetValue(string name) { Value v = values.Find(x => x.name == name); return v != null ? v.value : null; }
+    public bool TryGetValue(string name, ref string value) { string v = GetValue(name); if (v == null) return false; value = v; return true; }
+    public bool TryGetValue(string name, ref bool value) { bool b; if (!bool.TryParse(GetValue(name), out b)) return false; value = b; return true; }
+    public bool TryGetValue(string name, ref int value) { int i; if (!int.TryParse(GetValue(name), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out i)) return false; value = i; return true; }
+    public bool TryGetValue(string name, ref float value) { float f; if (!float.TryParse(GetValue(name), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out f)) return false; value = f; return true; }
+    public bool TryGetValue(string name, ref double value) { double d; if (!double.TryParse(GetValue(name), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out d)) return false; value = d; return true; }
     public void SetValue(string name, string value, bool createIfNotFound = false)
     {
         Value v = values.Find(x => x.name == name);

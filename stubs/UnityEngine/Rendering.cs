@@ -724,6 +724,7 @@ namespace UnityEngine
     {
         static readonly List<AssetBundle> loaded = new List<AssetBundle>();
         readonly Dictionary<string, Object> made = new Dictionary<string, Object>();
+        string path;
 
         /// <summary>The bundle, when the file exists; null otherwise.</summary>
         public static AssetBundle LoadFromFile(string path)
@@ -731,6 +732,7 @@ namespace UnityEngine
             if (!File.Exists(path)) return null;
             AssetBundle b = new AssetBundle();
             b.name = Path.GetFileName(path);
+            b.path = path;
             loaded.Add(b);
             return b;
         }
@@ -753,9 +755,11 @@ namespace UnityEngine
             made[key] = o;
             return o;
         }
-        /// <summary>No listing is kept in a placeholder bundle: the assets already asked for by name.</summary>
+        /// <summary>A placeholder bundle lists its assets one name a line; those and the assets already asked for by name.</summary>
         public T[] LoadAllAssets<T>() where T : Object
         {
+            foreach (string line in File.Exists(path) ? File.ReadAllLines(path) : new string[0])
+                if (line.Trim().Length > 0) LoadAsset(line.Trim(), typeof(T)).name = line.Trim();
             List<T> all = new List<T>();
             foreach (Object o in made.Values) if (o is T t && !o.destroyed) all.Add(t);
             return all.ToArray();
