@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
-using KSP.UI.Screens;
 using UnityEngine;
 using VolumetricExplosions;
 using VolumetricArmory;

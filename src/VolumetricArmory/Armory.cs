@@ -171,6 +171,7 @@ namespace VolumetricArmory
         public static Func<object, float> LeakStart;
         public static Func<object, float> LeakLife;
         public static Func<object, float> LeakDying;
+        public static Func<object, float> LeakRate;
         public static Func<object, float> HitStart;
         public static Func<object, float> HitCaliber;
         public static Func<object, float> RocketStart;
@@ -197,9 +198,14 @@ namespace VolumetricArmory
         public static Func<object, float> MissileNow;
 
         public static Func<object, string> MissileBoostNozzles;
+        public static Func<object, string> MissileHoming;
 
         public static Func<object, float> GunFired;
         public static Func<object, float> GunCaliber;
+        public static Func<object, float> GunRpm;
+        public static Func<object, float> GunShellMass;
+        public static Func<object, float> GunShellSpeed;
+        public static Func<object, UnityEngine.Transform[]> GunBarrels;
         public static Func<object, float> FlareStart;
         public static Func<object, float> FlareLife;
         public static Func<object, UnityEngine.Vector3> FlareGoing;
@@ -294,6 +300,7 @@ namespace VolumetricArmory
                 LeakStart = Getter.Of<float>(LeakFX, "startTime");
                 LeakLife = Getter.Of<float>(LeakFX, "lifeTime");
                 LeakDying = Getter.Of<float>(LeakFX, "disableTime");
+                LeakRate = Getter.Of<float>(LeakFX, "drainRate");
                 HitStart = Getter.Of<float>(HitFX, "startTime");
                 HitCaliber = Getter.Of<float>(HitFX, "caliber");
                 RocketStart = Getter.Of<float>(Rocket, "startTime");
@@ -309,8 +316,13 @@ namespace VolumetricArmory
                 MissileNow = Getter.Of<float>(Missile, "currentThrust");
 
                 MissileBoostNozzles = Getter.Of<string>(Missile, "boostExhaustTransformName");
+                MissileHoming = Getter.Of<string>(Missile, "homingType");
                 GunFired = Getter.Of<float>(Weapon, "timeFired");
                 GunCaliber = Getter.Of<float>(Weapon, "caliber");
+                GunRpm = Getter.Of<float>(Weapon, "roundsPerMinute");
+                GunShellMass = Getter.Of<float>(Weapon, "bulletMass");
+                GunShellSpeed = Getter.Of<float>(Weapon, "bulletVelocity");
+                GunBarrels = Getter.Of<UnityEngine.Transform[]>(Weapon, "fireTransforms");
                 FlareStart = Getter.Of<float>(Flare, "startTime");
                 FlareLife = Getter.Of<float>(Flare, "lifeTime");
                 FlareGoing = Getter.Of<UnityEngine.Vector3>(Flare, "velocity");

@@ -205,5 +205,69 @@ internal static class Feed
 		if (Assets.Spark == null) return null;
 		return Recipe.Sparks(parent, 9.81f, 1f, true);
 	}
+	// the simulated air's own calls (Lab); each answers no when it fails
+	public static int FireAir(int id, Vector3 at, Vector3d going, float size, float grow)
+	{
+		try { return Lab.ArmoryFire(at, going, id, size, grow); } catch (Exception) { return 0; }
+	}
+
+	public static bool LeakOn { get { return Lab.On && LanriTo.Tune.ArmoryLeaks > 0.5f && LanriTo.Tune.ArmoryTubes > 0.5f; } }
+
+	// a leak's stream breaks into mist with speed, fully at LeakStream m/s
+	public static float LeakMist(float speed)
+	{
+		return Mathf.Clamp01(speed / Mathf.Max(LanriTo.Tune.LeakStream, 0.1f));
+	}
+
+	public static bool LeakTube(int id, Vector3 at, Vector3d going, float kgs, float tempK, float width)
+	{
+		try { return Lab.Leak(at, going, id, kgs, width, tempK); } catch (Exception) { return false; }
+	}
+
+	public static bool Hit(Vector3 at, Vector3 normal, float caliber, bool dark)
+	{
+		try { return Lab.Hit(at, normal, caliber, dark); } catch (Exception) { return false; }
+	}
+
+	// a solid motor of this thrust (kN), its gas leaving at 2400 m/s
+	static Nozzle Motor(Vector3 at, Vector3 along, Vector3d going, float thrust)
+	{
+		return new Nozzle { rim = at, along = along, going = going, flow = thrust * 1000f / 2400f, speed = 2400f, fuel = 1, smoke = 1f };
+	}
+
+	public static bool Air(int id, Vector3 at, Vector3 along, Vector3d going, float thrust, bool launching)
+	{
+		try { return Lab.Missile(Motor(at, along, going, thrust), id, launching); } catch (Exception) { return false; }
+	}
+
+	public static bool Tube(int id, Vector3 at, Vector3 along, Vector3d going, float thrust, float nozzle)
+	{
+		try { return Lab.Tube(Motor(at, along, going, thrust), id, nozzle); } catch (Exception) { return false; }
+	}
+
+	public static bool FlareTube(int id, Vector3 at, Vector3 going)
+	{
+		try { return Lab.FlareTube(at, going, id, LanriTo.Tune.ArmoryFlareSmoke, LanriTo.Tune.ArmoryFlareWidth); } catch (Exception) { return false; }
+	}
+
+	public static bool ScreenAir(int id, Vector3 at, Vector3d going, float since)
+	{
+		try { return Lab.Screen(at, going, id, since); } catch (Exception) { return false; }
+	}
+
+	public static bool GunsOn { get { return Lab.On && LanriTo.Tune.ArmoryGuns > 0.5f; } }
+
+	// propellant per shot (kg): the shell's energy over GunEff, else GunCharge for a 20 mm round, scaled by caliber cubed
+	public static float Charge(float mass, float speed, float caliber)
+	{
+		if (mass > 0f && speed > 0f) return 0.5f * mass * speed * speed / Mathf.Max(LanriTo.Tune.GunEff, 1f);
+		float c = caliber / 20f;
+		return LanriTo.Tune.GunCharge * c * c * c;
+	}
+
+	public static bool Gun(int id, Vector3 at, Vector3 dir, Vector3d going, float rpm, float shots, float charge)
+	{
+		try { return Lab.Gun(at, dir, going, rpm, shots, charge, id); } catch (Exception) { return false; }
+	}
 }
 }

@@ -245,7 +245,7 @@ namespace VolumetricArmory
 				Vector3 up = ( Vector3 ) ( at - body.position ).normalized ;
 				// The holder's local y is turned to point up, away from the body's centre; the
 				// force set in Anchor pulls along local -y.
-				holder.transform.SetPositionAndRotation ( at , Quaternion.FromToRotation ( Vector3.up , up ) ) ;
+				holder.transform.SetPositionAndRotation ( ( Vector3 ) at , Quaternion.FromToRotation ( Vector3.up , up ) ) ;
 			 }
 		}
 

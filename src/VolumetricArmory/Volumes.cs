@@ -595,7 +595,7 @@ namespace VolumetricArmory
             // normalises; below 0.5 it stays straight up. Example, with a unit up and level
             // motion: at 15 m/s the weight is 1 and the lean 45 degrees; from 22.5 m/s on the
             // weight is 1.5 and the lean about 56 degrees.
-            Vector3 against = -going;
+            Vector3 against = -(Vector3)going;
             float speed = against.magnitude;
             return (up + (speed > 0.5f ? (against / speed) * Mathf.Min(1.5f, speed / 15f) : Vector3.zero)).normalized;
         }

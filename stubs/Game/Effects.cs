@@ -12,10 +12,11 @@ public class FXObject : MonoBehaviour
 public class FXMonger : MonoBehaviour
 {
     public static FXMonger fetch;
-    public GameObject[] explosions;
+    public GameObject[] explosions, splashes;
+    public bool splashMonger = true;
     List<FXObject> explosionObjects = new List<FXObject>();
 
-    void Awake() { fetch = this; }
+    void Awake() { fetch = this; DontDestroyOnLoad(gameObject); }
 
     /// <summary>Plays the explosion that fits the power (0 to 1 picks from the smallest to the largest) where it is asked.</summary>
     public static void Explode(Part part, Vector3d position, double power)

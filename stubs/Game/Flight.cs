@@ -14,7 +14,10 @@ public class CelestialBody : MonoBehaviour
 
     public Vector3d position { get { return transform.position; } }
     public Transform bodyTransform { get { return transform; } }
-    public QuaternionD inverseRotation { get { return QuaternionD.Inverse(transform.rotation); } }
+    public bool inverseRotation;
+    public double rotationPeriod = 21549.425;
+    /// <summary>The velocity of the turning surface frame at a point.</summary>
+    public Vector3d getRFrmVel(Vector3d world) { return Vector3d.Cross(new Vector3d(0, 2 * Math.PI / rotationPeriod, 0), world - position); }
 
     Vector3d Local(Vector3d world) { return (Vector3)(Quaternion.Inverse(transform.rotation) * (Vector3)(world - position)); }
     public double GetAltitude(Vector3d world) { return (world - position).magnitude - Radius; }
@@ -85,6 +88,17 @@ public class Part : MonoBehaviour
     }
 
     public List<T> FindModelComponents<T>() where T : Component { return new List<T>(GetComponentsInChildren<T>(true)); }
+
+    /// <summary>Blows the part up: the game announces its death, plays an explosion sized by its mass and removes it.</summary>
+    public void explode()
+    {
+        GameEvents.onPartDie.Fire(this);
+        double kg = 0;
+        foreach (PartResource r in Resources) kg += r.amount * r.info.density * 1000;
+        FXMonger.Explode(this, transform.position, Math.Min(kg / 4000, 1));
+        if (vessel != null) vessel.parts.Remove(this);
+        Destroy(gameObject);
+    }
 
     /// <summary>Stub only: adds a module to this part, as the part loader would.</summary>
     public T AddModule<T>() where T : PartModule
@@ -180,3 +194,10 @@ public static class FlightDriver
 
 /// <summary>A terrain quad of a world's surface.</summary>
 public class PQ : MonoBehaviour { }
+
+public class Sun : MonoBehaviour
+{
+    public static Sun Instance;
+    public Light sunLight;
+    void Awake() { Instance = this; }
+}

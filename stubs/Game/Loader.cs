@@ -89,6 +89,7 @@ public class EventData<T>
 public static class GameEvents
 {
     public static readonly EventData<GameScenes> onGameSceneLoadRequested = new EventData<GameScenes>();
+    public static readonly EventData<Part> onPartDie = new EventData<Part>();
     public static readonly EventData<DestructibleBuilding> OnKSCStructureCollapsing = new EventData<DestructibleBuilding>();
 }
 

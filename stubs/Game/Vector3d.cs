@@ -28,6 +28,10 @@ public struct Vector3d
 
     public static Vector3d operator +(Vector3d a, Vector3d b) { return new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z); }
     public static Vector3d operator -(Vector3d a, Vector3d b) { return new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z); }
+    public static Vector3d operator +(Vector3 a, Vector3d b) { return (Vector3d)a + b; }
+    public static Vector3d operator +(Vector3d a, Vector3 b) { return a + (Vector3d)b; }
+    public static Vector3d operator -(Vector3 a, Vector3d b) { return (Vector3d)a - b; }
+    public static Vector3d operator -(Vector3d a, Vector3 b) { return a - (Vector3d)b; }
     public static Vector3d operator -(Vector3d a) { return new Vector3d(-a.x, -a.y, -a.z); }
     public static Vector3d operator *(Vector3d a, double d) { return new Vector3d(a.x * d, a.y * d, a.z * d); }
     public static Vector3d operator *(double d, Vector3d a) { return a * d; }
@@ -38,7 +42,13 @@ public struct Vector3d
     public override int GetHashCode() { return x.GetHashCode() ^ y.GetHashCode() << 2 ^ z.GetHashCode() >> 2; }
     public override string ToString() { return "[" + x.ToString("0.000") + ", " + y.ToString("0.000") + ", " + z.ToString("0.000") + "]"; }
 
-    public static explicit operator Vector3(Vector3d v) { return new Vector3((float)v.x, (float)v.y, (float)v.z); }
+    public static implicit operator Vector3(Vector3d v) { return new Vector3((float)v.x, (float)v.y, (float)v.z); }
     public static implicit operator Vector3d(Vector3 v) { return new Vector3d(v.x, v.y, v.z); }
     public double this[int i] { get { return i == 0 ? x : i == 1 ? y : z; } set { if (i == 0) x = value; else if (i == 1) y = value; else z = value; } }
+}
+
+public struct Vector2d
+{
+    public double x, y;
+    public Vector2d(double x, double y) { this.x = x; this.y = y; }
 }

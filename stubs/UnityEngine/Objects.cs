@@ -294,14 +294,18 @@ namespace UnityEngine
             return go;
         }
 
+        internal bool dying;
+
         internal override void DestroyNow()
         {
-            if (destroyed) return;
-            foreach (Transform child in transform.children.ToArray()) child.gameObject.DestroyNow();
+            if (destroyed || dying) return;
+            dying = true;
+            Transform own = transform;
+            foreach (Transform child in own.children.ToArray()) child.gameObject.DestroyNow();
             for (int i = components.Count - 1; i >= 0; i--) components[i].DestroyNow();
             destroyed = true;
-            Transform p = transform.parent;
-            if (p != null) p.children.Remove(transform);
+            Transform p = own.parent;
+            if (p != null) p.children.Remove(own);
         }
     }
 
@@ -341,7 +345,7 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (destroyed) return;
-            if (this is Transform && !owner.destroyed)
+            if (this is Transform && !owner.destroyed && !owner.dying)
             {
                 owner.DestroyNow();
                 return;

@@ -187,7 +187,7 @@ namespace UnityEngine
 
         internal class MainData
         {
-            public float duration = 5f, startLifetime = 5f, startSpeed = 5f, startSize = 1f, simulationSpeed = 1f;
+            public float duration = 5f, startLifetime = 5f, startSpeed = 5f, startSize = 1f, simulationSpeed = 1f, gravity;
             public bool loop = true, playOnAwake = true;
             public Color startColor = Color.white;
             public int maxParticles = 1000;
@@ -244,6 +244,7 @@ namespace UnityEngine
             public MinMaxGradient startColor { get { return system.mainData.startColor; } set { system.mainData.startColor = value.color; } }
             public int maxParticles { get { return system.mainData.maxParticles; } set { system.mainData.maxParticles = value; } }
             public float simulationSpeed { get { return system.mainData.simulationSpeed; } set { system.mainData.simulationSpeed = value; } }
+            public float gravityModifierMultiplier { get { return system.mainData.gravity; } set { system.mainData.gravity = value; } }
             public ParticleSystemSimulationSpace simulationSpace { get { return system.mainData.simulationSpace; } set { system.mainData.simulationSpace = value; } }
         }
 
