@@ -69,6 +69,7 @@ namespace VolumetricExplosions
             Page.Flush();
             Settings.Load();
             Page.FromSettings();
+            Page.Make();
             if (!Settings.Enabled)
             {
                 Log("switched off in settings.cfg");
