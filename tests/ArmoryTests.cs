@@ -1,0 +1,77 @@
+using System;
+using System.IO;
+using System.Reflection;
+using BDArmory.FX;
+using BDArmory.Utils;
+using UnityEngine;
+using VolumetricExplosions;
+using Xunit;
+
+/// <summary>The weapons-mod add-on: finding the mod, its effects through Feed, and the key.</summary>
+public sealed class ArmoryTests : IDisposable
+{
+    static readonly string Home = Path.Combine(AppContext.BaseDirectory, "GameData/VolumetricExplosions/");
+    static readonly Assembly Mod = typeof(Addon).Assembly;
+
+    public ArmoryTests()
+    {
+        KSPUtil.ApplicationRootPath = AppContext.BaseDirectory;
+        AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(Mod, Home + "VolumetricExplosions.dll", "VolumetricExplosions"));
+        Relook();
+        Settings.Load();
+    }
+
+    public void Dispose()
+    {
+        AddonLoader.Leave(GameScenes.SPACECENTER);
+        BulletHitFX.FireFXPool = null;
+        FlightGlobals.Vessels.Clear();
+        Frames.Reset();
+        AssemblyLoader.loadedAssemblies.Clear();
+        Relook();
+        Settings.Load();
+    }
+
+    // The mod's look-up is cached for the run; each test looks afresh.
+    static void Relook() { Mod.GetType("VolumetricArmory.Bda").GetField("Looked", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false); }
+
+    static void WithWeaponsMod()
+    {
+        Assembly bda = typeof(BulletHitFX).Assembly;
+        AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(bda, Home + "BDArmory.dll", "BDArmory"));
+    }
+
+    static int Seen(int kind) { return ((int[])typeof(VolumetricArmory.Volumes).GetField("Seen", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))[kind]; }
+
+    [Fact]
+    public void FlightFindsTheWeaponsModOrSaysItIsNotThere()
+    {
+        AddonLoader.Enter(GameScenes.FLIGHT);
+        Frames.Run(3);
+        Assert.NotNull(UnityEngine.Object.FindObjectOfType<VolumetricArmory.Volumes>());
+        Assert.Equal("BD Armory is not installed.", VolumetricArmory.Volumes.Why);
+        AddonLoader.Leave(GameScenes.SPACECENTER);
+
+        WithWeaponsMod();
+        Relook();
+        AddonLoader.Enter(GameScenes.FLIGHT);
+        Frames.Run(3);
+        Assert.Contains(Debug.Lines, l => l.Contains("BD Armory is here"));
+    }
+
+    [Fact]
+    public void TheKeySwitchesToTheWeaponsModsOwnAndBack()
+    {
+        WithWeaponsMod();
+        AddonLoader.Enter(GameScenes.FLIGHT);
+        Frames.Run(2);
+        Assert.True(Settings.ArmoryOurs);
+        Input.Press(GameSettings.MODIFIER_KEY.primary);
+        Input.Press(Settings.ArmoryKey);
+        Frames.Step();
+        Assert.False(Settings.ArmoryOurs);
+        Input.Press(Settings.ArmoryKey);
+        Frames.Step();
+        Assert.True(Settings.ArmoryOurs);
+    }
+}
