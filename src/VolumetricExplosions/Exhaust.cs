@@ -43,8 +43,7 @@ namespace VolumetricExplosions
         public static bool Burst(in Trail t, int puffs)
         {
             bool took = false;
-            Trail one = t;
-            for (int i = 0; i < Mathf.Max(puffs, 1); i++) took |= Lab.Trail(in one);
+            for (int i = 0; i < Mathf.Max(puffs, 1); i++) took |= Lab.Trail(in t);
             if (took && t.id != 0) laid.Add(t.id);
             return took;
         }

@@ -169,9 +169,8 @@ public class Planetarium : MonoBehaviour
 {
     public static Planetarium fetch;
     public CelestialBody Sun;
-    /// <summary>Stub only: the universal time, set by whoever drives the stand-in; frames add to it.</summary>
-    public static double UT = -1;
-    public static double GetUniversalTime() { return UT >= 0 ? UT : Time.time; }
+    /// <summary>The universal time: the stand-in's clock starts with the frames.</summary>
+    public static double GetUniversalTime() { return Time.time; }
 }
 
 public static class Krakensbane
