@@ -83,6 +83,15 @@ public sealed class LanriToTests : IDisposable
     }
 
     [Fact]
+    public void AnEngineFiringGetsItsPlumeAndSmoke()
+    {
+        SmokeFlight f = Fly(true);
+        Frames.Run(20);
+        Assert.NotEmpty(f.Jets);
+        Assert.Contains(f.Windows, w => w.Steps > 0);
+    }
+
+    [Fact]
     public void SwitchedOffTheSmokeDoesNotStart()
     {
         File.WriteAllText(Cfg, shipped.Replace("simulated_air = true", "simulated_air = false"));

@@ -238,6 +238,8 @@ namespace LanriTo
             puffFires.Clear();
             if (Tune.PuffFlames > 0.5f)
                 foreach (Puff pf in Puffs) if (pf.Fire > 0.01f && pf.Heat > 0f) puffFires.Add(pf);
+            // The running engines of the loaded vessels join Said too.
+            Sources.Gather(engineJets); Said.AddRange(engineJets);
             // Pellets before Frame(): their bursts join Said, which Frame() draws and clears.
             if (pellets.Count > 0) { try { TickPellets(); } catch (Exception e)
             { pellets.Clear(); Debug.LogError("[LanriTo] smoke screen pellets stopped after an error: " + e); } }

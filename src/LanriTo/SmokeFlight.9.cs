@@ -36,6 +36,7 @@ namespace LanriTo {
 		readonly List<int> parts = new List<int>();
 		readonly List<KeyValuePair<Window, Window>> links = new List<KeyValuePair<Window, Window>>();
 		public readonly List<Jet> Said = new List<Jet>();
+		readonly List<Jet> engineJets = new List<Jet>();
 		public readonly List<Puff> Puffs = new List<Puff>();
 		// The march's cost a pixel from the last cost map, painted to a PNG when a path is given; with the split test on,
 		// the squares with and without the split compared, whichever way up gives the larger gap.
