@@ -92,6 +92,16 @@ public sealed class LanriToTests : IDisposable
     }
 
     [Fact]
+    public void ANuclearBurstLaysItsCloud()
+    {
+        SmokeFlight f = Fly(false);
+        Assert.True(VolumetricExplosions.Sources.Nuke(new Vector3d(0, 200, 0), 1f, Vector3d.zero));
+        Frames.Run(20);
+        Assert.NotEmpty(f.Nukes);
+        Assert.Contains(f.Windows, w => w.Steps > 0);
+    }
+
+    [Fact]
     public void SwitchedOffTheSmokeDoesNotStart()
     {
         File.WriteAllText(Cfg, shipped.Replace("simulated_air = true", "simulated_air = false"));
