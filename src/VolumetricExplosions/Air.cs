@@ -1,7 +1,7 @@
 /*
  * The air of a flight: the host of every explosion laid as ours. It starts the simulated air (Lab),
  * asks the other mods' sources each step, lays what Warheads and the records hand it, razes what a
- * blast wrecks, and keeps the sites (the volumes that burn out in place) until they have gone.
+ * blast wrecks and lays the dust of what falls, and keeps the sites (the volumes that burn out in place) until they have gone.
  */
 using System;
 using System.Collections.Generic;
@@ -24,6 +24,8 @@ namespace VolumetricExplosions
             Lab.Begin(gameObject);
             Pads.Look();
             Paint.Move();
+            Razing.Listen();
+            Razing.Quiet();
             shadow = new SunShadow();
         }
 
@@ -32,6 +34,7 @@ namespace VolumetricExplosions
             Sources.Ask();
             Warheads.Scan(this);
             Warheads.Lay(this);
+            Razing.Step();
             Lab.Step();
         }
 
@@ -49,6 +52,8 @@ namespace VolumetricExplosions
             Lab.End();
             Warheads.Forget();
             Paint.Back();
+            Razing.Forget();
+            Razing.Loud();
             shadow.Dispose();
         }
 

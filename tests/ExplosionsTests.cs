@@ -1,0 +1,94 @@
+using System;
+using System.IO;
+using LanriTo;
+using UnityEngine;
+using VolumetricExplosions;
+using Xunit;
+
+/// <summary>The explosions in flight: a part blowing up, a building falling, and what other mods hand in.</summary>
+public sealed class ExplosionsTests : IDisposable
+{
+    static readonly string Home = Path.Combine(AppContext.BaseDirectory, "GameData/VolumetricExplosions/");
+    static readonly string Cfg = Home + "PluginData/settings.cfg";
+    readonly string shipped = File.ReadAllText(Cfg);
+
+    public ExplosionsTests()
+    {
+        KSPUtil.ApplicationRootPath = AppContext.BaseDirectory;
+        AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(typeof(Addon).Assembly, Home + "VolumetricExplosions.dll", "VolumetricExplosions"));
+        File.WriteAllText(Cfg, shipped.Replace("simulated_air_quality = auto", "simulated_air_quality = low"));
+        var body = new GameObject("Kerbin").AddComponent<CelestialBody>();
+        body.transform.position = new Vector3(0f, -600000f, 0f);
+        FlightGlobals.currentMainBody = body;
+        Planetarium.fetch = new GameObject("Planetarium").AddComponent<Planetarium>();
+        Planetarium.fetch.Sun = new GameObject("Sun").AddComponent<CelestialBody>();
+        Planetarium.fetch.Sun.transform.position = new Vector3(1.3e10f, 0f, 0f);
+        var cam = new GameObject("camera").AddComponent<Camera>();
+        cam.transform.position = new Vector3(0f, 20f, -60f);
+        FlightCamera.fetch = new GameObject("FlightCamera").AddComponent<FlightCamera>();
+        FlightCamera.fetch.mainCamera = cam;
+        var monger = new GameObject("FXMonger").AddComponent<FXMonger>();
+        monger.explosions = new[] { new GameObject("FX_small"), new GameObject("FX_medium"), new GameObject("FX_large") };
+        AddonLoader.Enter(GameScenes.FLIGHT);
+        Frames.Run(3);
+    }
+
+    public void Dispose()
+    {
+        AddonLoader.Leave(GameScenes.SPACECENTER);
+        File.WriteAllText(Cfg, shipped);
+        VolumetricExplosions.Settings.Load();
+        FlightCamera.fetch = null;
+        Frames.Reset();
+        AssemblyLoader.loadedAssemblies.Clear();
+    }
+
+    static void BlowATankUp()
+    {
+        Part tank = new GameObject("tank").AddComponent<Part>();
+        tank.transform.position = new Vector3(0f, 20f, 0f);
+        tank.Resources.Add(new PartResource { resourceName = "LiquidFuel", amount = 360, maxAmount = 360 });
+        tank.Resources.Add(new PartResource { resourceName = "Oxidizer", amount = 440, maxAmount = 440 });
+        tank.explode();
+        Frames.Run(10);
+    }
+
+    [Fact]
+    public void ATankBlownUpInFlightIsRecordedAndLaidIntoTheAir()
+    {
+        BlowATankUp();
+        Assert.NotEmpty(SmokeFlight.Instance.Blasts);
+    }
+
+    [Fact]
+    public void AFallingBuildingIsRazedAndRaisesItsDust()
+    {
+        var hangar = new GameObject("hangar").AddComponent<DestructibleBuilding>();
+        hangar.transform.position = new Vector3(0f, 0f, 40f);
+        var walls = new GameObject("walls").AddComponent<BoxCollider>();
+        walls.transform.SetParent(hangar.transform, false);
+        walls.size = new Vector3(30f, 50f, 50f);
+        hangar.CollapsibleObjects = new[] { new DestructibleBuilding.CollapsibleObject { collapseObject = walls.gameObject } };
+        hangar.Demolish();
+        Frames.Run(3);
+        Assert.NotEmpty(SmokeFlight.Instance.Thumps);
+    }
+
+    [Fact]
+    public void AnotherModsSourcesAreAskedForAndTold()
+    {
+        int asked = 0;
+        Action ask = () => asked++;
+        VolumetricExplosions.Sources.Asked += ask;
+        Frames.Run(2);
+        VolumetricExplosions.Sources.Asked -= ask;
+        Assert.True(asked > 0);
+        Assert.True(VolumetricExplosions.Sources.Ready);
+        BlowATankUp();
+        var fire = new VolumetricExplosions.Exhaust { id = 7, kind = 2, rim = new Vector3(0f, 20f, 0f), going = new Vector3d(0, 10, 0), nozzle = 1f, running = 1f, amount = 1f, fire = 1f };
+        Assert.True(VolumetricExplosions.Sources.Burning(in fire));
+        Frames.Step();
+        Assert.Equal(2, VolumetricExplosions.Sources.Took(7) & 2);
+        Assert.Equal(0, VolumetricExplosions.Sources.Took(8));
+    }
+}
