@@ -60,6 +60,23 @@ public sealed class ArmoryTests : IDisposable
     }
 
     [Fact]
+    public void ANuclearWarheadGoingOffReachesTheVolumes()
+    {
+        WithWeaponsMod();
+        ExplosionsTests.World();
+        AddonLoader.Enter(GameScenes.FLIGHT);
+        Frames.Run(3);
+        var warhead = new GameObject("warhead").AddComponent<NukeFX>();
+        warhead.yield = 1f; warhead.Position = new Vector3(0f, 200f, 0f); warhead.hasDetonated = true;
+        var pool = new GameObject("nukes").AddComponent<ObjectPool>();
+        pool.pool.Add(warhead.gameObject);
+        NukeFX.nukePool["nuke"] = pool;
+        Frames.Run(5);
+        NukeFX.nukePool.Clear();
+        Assert.NotEmpty(LanriTo.SmokeFlight.Instance.Nukes);
+    }
+
+    [Fact]
     public void TheKeySwitchesToTheWeaponsModsOwnAndBack()
     {
         WithWeaponsMod();

@@ -17,6 +17,14 @@ public sealed class ExplosionsTests : IDisposable
         KSPUtil.ApplicationRootPath = AppContext.BaseDirectory;
         AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(typeof(Addon).Assembly, Home + "VolumetricExplosions.dll", "VolumetricExplosions"));
         File.WriteAllText(Cfg, shipped.Replace("simulated_air_quality = auto", "simulated_air_quality = low"));
+        World();
+        AddonLoader.Enter(GameScenes.FLIGHT);
+        Frames.Run(3);
+    }
+
+    // Kerbin in the sun, the flight camera and the game's explosions, before the flight is entered.
+    internal static void World()
+    {
         var body = new GameObject("Kerbin").AddComponent<CelestialBody>();
         body.transform.position = new Vector3(0f, -600000f, 0f);
         FlightGlobals.currentMainBody = body;
@@ -29,8 +37,6 @@ public sealed class ExplosionsTests : IDisposable
         FlightCamera.fetch.mainCamera = cam;
         var monger = new GameObject("FXMonger").AddComponent<FXMonger>();
         monger.explosions = new[] { new GameObject("FX_small"), new GameObject("FX_medium"), new GameObject("FX_large") };
-        AddonLoader.Enter(GameScenes.FLIGHT);
-        Frames.Run(3);
     }
 
     public void Dispose()
