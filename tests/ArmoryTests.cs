@@ -41,7 +41,21 @@ public sealed class ArmoryTests : IDisposable
         AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(bda, Home + "BDArmory.dll", "BDArmory"));
     }
 
-    static int Seen(int kind) { return ((int[])typeof(VolumetricArmory.Volumes).GetField("Seen", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))[kind]; }
+    static int Ours(int kind) { return ((int[])typeof(VolumetricArmory.Volumes).GetField("Ours", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))[kind]; }
+
+    // The weapons mod in a flight over Kerbin, with one of its effects pooled where the mod keeps it.
+    static GameObject InFlightWith<T>(Action<ObjectPool> keep) where T : Component
+    {
+        WithWeaponsMod();
+        ExplosionsTests.World();
+        AddonLoader.Enter(GameScenes.FLIGHT);
+        Frames.Run(3);
+        var fx = new GameObject(typeof(T).Name).AddComponent<T>().gameObject;
+        var pool = new GameObject("pool").AddComponent<ObjectPool>();
+        pool.pool.Add(fx);
+        keep(pool);
+        return fx;
+    }
 
     [Fact]
     public void FlightFindsTheWeaponsModOrSaysItIsNotThere()
@@ -62,18 +76,23 @@ public sealed class ArmoryTests : IDisposable
     [Fact]
     public void ANuclearWarheadGoingOffReachesTheVolumes()
     {
-        WithWeaponsMod();
-        ExplosionsTests.World();
-        AddonLoader.Enter(GameScenes.FLIGHT);
-        Frames.Run(3);
-        var warhead = new GameObject("warhead").AddComponent<NukeFX>();
+        var warhead = InFlightWith<NukeFX>(p => NukeFX.nukePool["nuke"] = p).GetComponent<NukeFX>();
         warhead.yield = 1f; warhead.Position = new Vector3(0f, 200f, 0f); warhead.hasDetonated = true;
-        var pool = new GameObject("nukes").AddComponent<ObjectPool>();
-        pool.pool.Add(warhead.gameObject);
-        NukeFX.nukePool["nuke"] = pool;
         Frames.Run(5);
         NukeFX.nukePool.Clear();
         Assert.NotEmpty(LanriTo.SmokeFlight.Instance.Nukes);
+    }
+
+    [Fact]
+    public void ABulletHitReachesTheVolumes()
+    {
+        var hit = InFlightWith<BulletHitFX>(p => BulletHitFX.bulletHitFXPool = p);
+        hit.GetComponent<BulletHitFX>().caliber = 30f;
+        hit.transform.position = new Vector3(0f, 1f, 10f);
+        int before = Ours(3); // hits
+        Frames.Run(5);
+        BulletHitFX.bulletHitFXPool = null;
+        Assert.Equal(before + 1, Ours(3));
     }
 
     [Fact]
