@@ -96,6 +96,21 @@ public sealed class ArmoryTests : IDisposable
     }
 
     [Fact]
+    public void AFireOnAPartReachesTheVolumes()
+    {
+        var fire = InFlightWith<FireFX>(p => BulletHitFX.FireFXPool = p);
+        var part = new GameObject("tank").AddComponent<Part>();
+        part.transform.position = new Vector3(0f, 2f, 10f);
+        part.vessel = new GameObject("craft").AddComponent<Vessel>();
+        part.vessel.mainBody = FlightGlobals.currentMainBody;
+        fire.transform.SetParent(part.transform, false);
+        fire.GetComponent<FireFX>().burnScale = 1f;
+        int before = Ours(0); // fires
+        Frames.Run(5);
+        Assert.Equal(before + 1, Ours(0));
+    }
+
+    [Fact]
     public void TheKeySwitchesToTheWeaponsModsOwnAndBack()
     {
         WithWeaponsMod();
