@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using BDArmory.CounterMeasure;
 using BDArmory.FX;
 using BDArmory.Utils;
 using UnityEngine;
@@ -108,6 +109,17 @@ public sealed class ArmoryTests : IDisposable
         int before = Ours(0); // fires
         Frames.Run(5);
         Assert.Equal(before + 1, Ours(0));
+    }
+
+    [Fact]
+    public void ChaffDroppedBecomesACloudOfOurs()
+    {
+        var chaff = InFlightWith<CMChaff>(p => CMDropper.chaffPool = p);
+        chaff.transform.position = new Vector3(0f, 300f, 0f);
+        int before = Ours(10); // chaff
+        Frames.Run(5);
+        CMDropper.chaffPool = null;
+        Assert.Equal(before + 1, Ours(10));
     }
 
     [Fact]
