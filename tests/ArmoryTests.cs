@@ -4,6 +4,7 @@ using System.Reflection;
 using BDArmory.CounterMeasure;
 using BDArmory.FX;
 using BDArmory.Utils;
+using BDArmory.Weapons;
 using UnityEngine;
 using VolumetricExplosions;
 using Xunit;
@@ -120,6 +121,25 @@ public sealed class ArmoryTests : IDisposable
         Frames.Run(5);
         CMDropper.chaffPool = null;
         Assert.Equal(before + 1, Ours(10));
+    }
+
+    [Fact]
+    public void AGunFiringReachesTheVolumes()
+    {
+        InFlightWith<ObjectPool>(p => { });
+        var craft = new GameObject("craft").AddComponent<Vessel>();
+        craft.mainBody = FlightGlobals.currentMainBody;
+        var part = new GameObject("gun").AddComponent<Part>();
+        part.transform.position = new Vector3(0f, 2f, 10f);
+        part.vessel = craft; craft.parts.Add(part);
+        var gun = part.AddModule<ModuleWeapon>();
+        gun.caliber = 30f; gun.roundsPerMinute = 600f; gun.bulletMass = 0.4f; gun.bulletVelocity = 1000f;
+        gun.fireTransforms = new[] { part.transform };
+        FlightGlobals.Vessels.Add(craft);
+        Frames.Run(55); // the vessels are looked over once a second
+        int before = Ours(8); // guns
+        for (int i = 0; i < 30; i++) { gun.timeFired = Time.time; Frames.Step(); }
+        Assert.Equal(before + 1, Ours(8));
     }
 
     [Fact]
