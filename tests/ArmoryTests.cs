@@ -35,7 +35,11 @@ public sealed class ArmoryTests : IDisposable
     }
 
     // The mod's look-up is cached for the run; each test looks afresh.
-    static void Relook() { Mod.GetType("VolumetricArmory.Bda").GetField("Looked", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false); }
+    static void Relook()
+    {
+        Mod.GetType("VolumetricArmory.Bda").GetField("Looked", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        Mod.GetType("VolumetricExplosions.Warheads").GetField("looked", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+    }
 
     static void WithWeaponsMod()
     {
@@ -140,6 +144,18 @@ public sealed class ArmoryTests : IDisposable
         int before = Ours(8); // guns
         for (int i = 0; i < 30; i++) { gun.timeFired = Time.time; Frames.Step(); }
         Assert.Equal(before + 1, Ours(8));
+    }
+
+    [Fact]
+    public void TheWeaponsModsExplosionIsLaidAsOurs()
+    {
+        var blast = InFlightWith<ExplosionFx>(p => ExplosionFx.explosionFXPools["shell"] = p);
+        blast.transform.position = new Vector3(0f, 20f, 0f);
+        var fx = blast.GetComponent<ExplosionFx>();
+        fx.Power = 50f; fx.StartTime = Time.time;
+        Frames.Run(10);
+        ExplosionFx.explosionFXPools.Clear();
+        Assert.NotEmpty(LanriTo.SmokeFlight.Instance.Blasts);
     }
 
     [Fact]
