@@ -1,10 +1,12 @@
 using System;
 using System.IO;
 using System.Reflection;
+using BDArmory.Bullets;
 using BDArmory.CounterMeasure;
 using BDArmory.FX;
 using BDArmory.Utils;
 using BDArmory.Weapons;
+using BDArmory.Weapons.Missiles;
 using UnityEngine;
 using VolumetricExplosions;
 using Xunit;
@@ -27,7 +29,7 @@ public sealed class ArmoryTests : IDisposable
     {
         AddonLoader.Leave(GameScenes.SPACECENTER);
         BulletHitFX.FireFXPool = null;
-        FlightGlobals.Vessels.Clear();
+        FlightGlobals.ActiveVessel = null; FlightGlobals.Vessels.Clear();
         Frames.Reset();
         AssemblyLoader.loadedAssemblies.Clear();
         Relook();
@@ -156,6 +158,76 @@ public sealed class ArmoryTests : IDisposable
         Frames.Run(10);
         ExplosionFx.explosionFXPools.Clear();
         Assert.NotEmpty(LanriTo.SmokeFlight.Instance.Blasts);
+    }
+
+    [Fact]
+    public void AFuelLeakOnAMovingPartReachesTheVolumes()
+    {
+        var leak = InFlightWith<FuelLeakFX>(p => BulletHitFX.leakFXPool = p);
+        var part = new GameObject("tank").AddComponent<Part>();
+        part.transform.position = new Vector3(0f, 2f, 10f);
+        part.Resources.Add(new PartResource { resourceName = "LiquidFuel", amount = 100, maxAmount = 800 });
+        part.vessel = new GameObject("craft").AddComponent<Vessel>();
+        part.vessel.mainBody = FlightGlobals.currentMainBody;
+        part.vessel.staticPressurekPa = 101d;
+        part.vessel.srf_velocity = new Vector3d(0, 0, 40);
+        leak.transform.SetParent(part.transform, false);
+        var fx = leak.GetComponent<FuelLeakFX>();
+        fx.startTime = Time.time; fx.lifeTime = 20f; fx.drainRate = 1f;
+        int before = Ours(1); // leaks
+        Frames.Run(5);
+        BulletHitFX.leakFXPool = null;
+        Assert.Equal(before + 1, Ours(1));
+    }
+
+    [Fact]
+    public void ARocketInFlightReachesTheVolumes()
+    {
+        var rocket = InFlightWith<PooledRocket>(p => ModuleWeapon.rocketPool["rocket"] = p);
+        rocket.transform.position = new Vector3(0f, 100f, 0f);
+        var fx = rocket.GetComponent<PooledRocket>();
+        fx.startTime = Time.time; fx.thrustTime = 3f; fx.caliber = 70f; fx.currentVelocity = new Vector3(0f, 0f, 300f);
+        Frames.Run(55); // the rocket pools are looked over once a second
+        ModuleWeapon.rocketPool.Clear();
+        Assert.True(Ours(4) > 0);
+    }
+
+    [Fact]
+    public void FlaresAndSmokeScreensDroppedReachTheVolumes()
+    {
+        var flare = InFlightWith<CMFlare>(p => CMDropper.flarePool = p);
+        FlightGlobals.ActiveVessel = new GameObject("dropper").AddComponent<Vessel>(); // a screen is laid near the craft flown
+        FlightGlobals.ActiveVessel.mainBody = FlightGlobals.currentMainBody;
+        flare.transform.position = new Vector3(0f, 300f, 0f);
+        var fx = flare.GetComponent<CMFlare>();
+        fx.startTime = Time.time; fx.lifeTime = 5f; fx.velocity = new Vector3(0f, -20f, 0f);
+        var screen = new GameObject("CMSmoke").AddComponent<CMSmoke>();
+        screen.transform.position = new Vector3(0f, 300f, 20f);
+        CMDropper.smokePool = new GameObject("smoke pool").AddComponent<ObjectPool>();
+        CMDropper.smokePool.pool.Add(screen.gameObject);
+        int flares = Ours(5), screens = Ours(6);
+        Frames.Run(5);
+        CMDropper.flarePool = null; CMDropper.smokePool = null;
+        Assert.Equal(flares + 1, Ours(5));
+        Assert.Equal(screens + 1, Ours(6));
+    }
+
+    [Fact]
+    public void AMissileUnderBoostReachesTheVolumes()
+    {
+        InFlightWith<ObjectPool>(p => { });
+        var craft = new GameObject("missile").AddComponent<Vessel>();
+        craft.mainBody = FlightGlobals.currentMainBody;
+        var part = new GameObject("body").AddComponent<Part>();
+        part.transform.position = new Vector3(0f, 200f, 0f);
+        part.vessel = craft; craft.parts.Add(part);
+        var missile = part.AddModule<MissileLauncher>();
+        missile.MissileState = MissileLauncher.MissileStates.Boost;
+        missile.thrust = 20f; missile.currentThrust = 20f; missile.homingType = "aam";
+        FlightGlobals.Vessels.Add(craft);
+        int before = Ours(7); // missiles
+        Frames.Run(60);
+        Assert.Equal(before + 1, Ours(7));
     }
 
     [Fact]
