@@ -37,13 +37,13 @@ public sealed class ArmoryTests : IDisposable
     }
 
     // The mod's look-up is cached for the run; each test looks afresh.
-    static void Relook()
+    internal static void Relook()
     {
         Mod.GetType("VolumetricArmory.Bda").GetField("Looked", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         Mod.GetType("VolumetricExplosions.Warheads").GetField("looked", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
     }
 
-    static void WithWeaponsMod()
+    internal static void WithWeaponsMod()
     {
         Assembly bda = typeof(BulletHitFX).Assembly;
         AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(bda, Home + "BDArmory.dll", "BDArmory"));

@@ -29,6 +29,7 @@ public sealed class PageTests : IDisposable
         AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(typeof(Addon).Assembly, home + "VolumetricExplosions.dll", "VolumetricExplosions"));
         AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(typeof(Keystone.Kit).Assembly, root + "GameData/Keystone/Keystone.dll", "Keystone"));
         Fresh();
+        ArmoryTests.Relook();
     }
 
     // The page is made once a run and the mod's folder found once: both are started afresh here.
@@ -47,6 +48,7 @@ public sealed class PageTests : IDisposable
         Frames.Reset();
         AssemblyLoader.loadedAssemblies.Clear();
         Fresh();
+        ArmoryTests.Relook();
         KSPUtil.ApplicationRootPath = AppContext.BaseDirectory;
         Settings.Load();
         Directory.Delete(root, true);
@@ -68,5 +70,20 @@ public sealed class PageTests : IDisposable
         Assert.Contains("\tthick = 2.5     // how thick\n", text);
         Assert.StartsWith("// Settings of the volumetric explosions", text);
         Assert.Contains("\tsea_billows = 0.5\n}", text);
+    }
+
+    [Fact]
+    public void TheArmoryKeysChoiceIsTakenIntoThePageAndWritten()
+    {
+        ArmoryTests.WithWeaponsMod();
+        AddonLoader.Enter(GameScenes.FLIGHT);
+        Frames.Run(2);
+        Keystone.Control<bool> ours = Keystone.Kit.Pages.Last().Controls.OfType<Keystone.Control<bool>>().First(c => c.Key == "armory_ours");
+        Input.Press(GameSettings.MODIFIER_KEY.primary);
+        Input.Press(Settings.ArmoryKey);
+        Frames.Step();
+        Assert.False(ours.Value);
+        Frames.Run(60);
+        Assert.Contains("\tarmory_ours = false\n", File.ReadAllText(cfg));
     }
 }
