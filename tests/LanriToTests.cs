@@ -102,6 +102,20 @@ public sealed class LanriToTests : IDisposable
     }
 
     [Fact]
+    public void ABlastUnderTheSeaThrowsItsSpoutAndSpray()
+    {
+        SmokeFlight f = Fly(false);
+        body.terrain = -50;
+        Part tank = new GameObject("tank").AddComponent<Part>();
+        tank.transform.position = new Vector3(0f, -2f, 20f);
+        tank.Resources.Add(new PartResource { resourceName = "LiquidFuel", amount = 360, maxAmount = 360 });
+        tank.Resources.Add(new PartResource { resourceName = "Oxidizer", amount = 440, maxAmount = 440 });
+        tank.explode();
+        Frames.Run(10);
+        Assert.Contains(f.Spouts, s => s.Age >= 0 && s.Parts != null);
+    }
+
+    [Fact]
     public void SwitchedOffTheSmokeDoesNotStart()
     {
         File.WriteAllText(Cfg, shipped.Replace("simulated_air = true", "simulated_air = false"));

@@ -1,5 +1,5 @@
 // Stands in for the game's flight scene: the worlds, vessels, parts, engines, camera and clocks that the mod reads.
-// A world is a plain sphere with an exponential atmosphere and flat terrain at sea level; nothing flies by itself.
+// A world is a plain sphere with an exponential atmosphere and flat terrain (at sea level unless set); nothing flies by itself.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -9,7 +9,7 @@ public class CelestialBody : MonoBehaviour
     public string bodyName = "Kerbin";
     public double Radius = 600000, GeeASL = 1, atmosphereDepth = 70000, atmosphereAdiabaticIndex = 1.4, atmosphereMolarMass = 0.0289644;
     public bool atmosphere = true, atmosphereContainsOxygen = true, ocean = true;
-    public double seaLevelPressure = 101.325, scaleHeight = 5600, seaLevelTemperature = 288.15;
+    public double seaLevelPressure = 101.325, scaleHeight = 5600, seaLevelTemperature = 288.15, terrain;
     public Vector3d velocity;
 
     public Vector3d position { get { return transform.position; } }
@@ -30,7 +30,7 @@ public class CelestialBody : MonoBehaviour
         return new Vector3d(Math.Cos(a) * Math.Cos(o), Math.Sin(a), Math.Cos(a) * Math.Sin(o));
     }
     public Vector3d GetWorldSurfacePosition(double lat, double lon, double alt) { return position + (Vector3d)(transform.rotation * (Vector3)GetSurfaceNVector(lat, lon)) * (Radius + alt); }
-    public double TerrainAltitude(double lat, double lon, bool allowNegative = false) { return 0; }
+    public double TerrainAltitude(double lat, double lon, bool allowNegative = false) { return allowNegative || !ocean ? terrain : Math.Max(terrain, 0); }
     public double GetPressure(double alt) { return atmosphere && alt < atmosphereDepth ? seaLevelPressure * Math.Exp(-Math.Max(alt, 0) / scaleHeight) : 0; }
     public double GetTemperature(double alt) { return Math.Max(seaLevelTemperature - 0.0065 * Math.Max(alt, 0), 160); }
     public double GetDensity(double pressure, double temperature) { return temperature > 0 ? pressure * 1000 * atmosphereMolarMass / (8.31446 * temperature) : 0; }
