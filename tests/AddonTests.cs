@@ -48,6 +48,16 @@ public sealed class AddonTests : IDisposable
     }
 
     [Fact]
+    public void InFlightTheDecalsDrawBeforeTheSmokeAndLeavingPutsThemBack()
+    {
+        var decal = new Material(new Shader { name = "KSP/Scenery/Decal/Multiply" }) { renderQueue = 3000 };
+        Fly(out FXMonger monger);
+        Assert.Equal(2502, decal.renderQueue);
+        AddonLoader.Leave(GameScenes.SPACECENTER);
+        Assert.Equal(3000, decal.renderQueue);
+    }
+
+    [Fact]
     public void SwitchedOffInSettingsNothingIsSwapped()
     {
         File.WriteAllText(Cfg, shipped.Replace("enabled = true", "enabled = false"));

@@ -49,10 +49,10 @@ public sealed class ExplosionsTests : IDisposable
         AssemblyLoader.loadedAssemblies.Clear();
     }
 
-    static void BlowATankUp()
+    static void BlowATankUp(float high = 20f)
     {
         Part tank = new GameObject("tank").AddComponent<Part>();
-        tank.transform.position = new Vector3(0f, 20f, 0f);
+        tank.transform.position = new Vector3(0f, high, 0f);
         tank.Resources.Add(new PartResource { resourceName = "LiquidFuel", amount = 360, maxAmount = 360 });
         tank.Resources.Add(new PartResource { resourceName = "Oxidizer", amount = 440, maxAmount = 440 });
         tank.explode();
@@ -64,6 +64,15 @@ public sealed class ExplosionsTests : IDisposable
     {
         BlowATankUp();
         Assert.NotEmpty(SmokeFlight.Instance.Blasts);
+    }
+
+    [Fact]
+    public void ABlastInVacuumIsKeptAsASiteAndGivenTheSunsMap()
+    {
+        BlowATankUp(80000f);
+        Site site = Assert.Single(Air.Instance.Sites);
+        Assert.Equal(1f, site.Marching.GetVector("_VolSunMapAlong").w);
+        Assert.NotNull(site.Marching.GetTexture("_VolSunMap"));
     }
 
     [Fact]
