@@ -5,7 +5,7 @@ using UnityEngine;
 using VolumetricExplosions;
 using Xunit;
 
-/// <summary>The explosions in flight: a part blowing up, a building falling, and what other mods hand in.</summary>
+/// <summary>The explosions in flight: a part blowing up, a building falling, what other mods hand in, and the grids kept for them.</summary>
 public sealed class ExplosionsTests : IDisposable
 {
     static readonly string Home = Path.Combine(AppContext.BaseDirectory, "GameData/VolumetricExplosions/");
@@ -105,5 +105,28 @@ public sealed class ExplosionsTests : IDisposable
         Frames.Step();
         Assert.Equal(2, VolumetricExplosions.Sources.Took(7) & 2);
         Assert.Equal(0, VolumetricExplosions.Sources.Took(8));
+    }
+
+    [Fact]
+    public void GridsAndVolumesGivenBackAreUsedAgain()
+    {
+        var grid = new float[4096];
+        Spares.Give(grid, true);
+        Assert.Same(grid, Spares.Take<float>(4096));
+        Assert.NotSame(grid, Spares.Take<float>(4096));
+        Texture3D volume = Spares.Volume(16, TextureFormat.RHalf, FilterMode.Bilinear);
+        Spares.Give(volume);
+        Assert.Same(volume, Spares.Volume(16, TextureFormat.RHalf, FilterMode.Bilinear));
+    }
+
+    [Fact]
+    public void OffVulkanTheGridsAreSentTheUnityWay()
+    {
+        Assert.False(Sending.Ready);
+        Spares.PutByNew(8, TextureFormat.RHalf, FilterMode.Point);
+        Texture3D kept = Spares.Volume(8, TextureFormat.RHalf, FilterMode.Point);
+        Assert.False(Sending.Known(kept));
+        Assert.False(Sending.Put(kept, 0, new IntPtr(1), 4));
+        Assert.StartsWith("the smoke's grids are sent as before", Sending.Report());
     }
 }
