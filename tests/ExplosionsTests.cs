@@ -49,7 +49,7 @@ public sealed class ExplosionsTests : IDisposable
         AssemblyLoader.loadedAssemblies.Clear();
     }
 
-    static void BlowATankUp(float high = 20f)
+    internal static void BlowATankUp(float high = 20f)
     {
         Part tank = new GameObject("tank").AddComponent<Part>();
         tank.transform.position = new Vector3(0f, high, 0f);

@@ -106,12 +106,7 @@ public sealed class LanriToTests : IDisposable
     {
         SmokeFlight f = Fly(false);
         body.terrain = -50;
-        Part tank = new GameObject("tank").AddComponent<Part>();
-        tank.transform.position = new Vector3(0f, -2f, 20f);
-        tank.Resources.Add(new PartResource { resourceName = "LiquidFuel", amount = 360, maxAmount = 360 });
-        tank.Resources.Add(new PartResource { resourceName = "Oxidizer", amount = 440, maxAmount = 440 });
-        tank.explode();
-        Frames.Run(10);
+        ExplosionsTests.BlowATankUp(-2f);
         Assert.Contains(f.Spouts, s => s.Age >= 0 && s.Parts != null);
     }
 
