@@ -53,6 +53,7 @@ public sealed class ExplosionsTests : IDisposable
     {
         Part tank = new GameObject("tank").AddComponent<Part>();
         tank.transform.position = new Vector3(0f, high, 0f);
+        new GameObject("model").AddComponent<MeshRenderer>().transform.SetParent(tank.transform, false);
         tank.Resources.Add(new PartResource { resourceName = "LiquidFuel", amount = 360, maxAmount = 360 });
         tank.Resources.Add(new PartResource { resourceName = "Oxidizer", amount = 440, maxAmount = 440 });
         tank.explode();
@@ -63,7 +64,7 @@ public sealed class ExplosionsTests : IDisposable
     public void ATankBlownUpInFlightIsRecordedAndLaidIntoTheAir()
     {
         BlowATankUp();
-        Assert.NotEmpty(SmokeFlight.Instance.Blasts);
+        Assert.NotEmpty(Assert.Single(SmokeFlight.Instance.Blasts).Shells);
     }
 
     [Fact]
@@ -82,11 +83,11 @@ public sealed class ExplosionsTests : IDisposable
         hangar.transform.position = new Vector3(0f, 0f, 40f);
         var walls = new GameObject("walls").AddComponent<BoxCollider>();
         walls.transform.SetParent(hangar.transform, false);
-        walls.size = new Vector3(30f, 50f, 50f);
+        walls.size = new Vector3(20f, 15f, 20f);
         hangar.CollapsibleObjects = new[] { new DestructibleBuilding.CollapsibleObject { collapseObject = walls.gameObject } };
         hangar.Demolish();
         Frames.Run(3);
-        Assert.NotEmpty(SmokeFlight.Instance.Thumps);
+        Assert.Equal(20f, Assert.Single(SmokeFlight.Instance.Thumps).Reach);
     }
 
     [Fact]

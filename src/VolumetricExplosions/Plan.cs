@@ -42,7 +42,8 @@ namespace VolumetricExplosions
             p.spilt = (float)d.oxidizer - 1.2f * burnt;
             p.charge = p.explosive + 0.1f * p.fire;
             p.detonated = p.explosive > 0 ? 1f : 0f;
-            p.reach = Settings.Size * 5f * Mathf.Pow(Mathf.Max(p.charge, 0.01f), 1f / 3f);
+            // A collapse has no charge: its reach is the fallen building's length, twice the record's size.
+            p.reach = p.cause == Cause.Collapse ? 2f * d.size : Settings.Size * 5f * Mathf.Pow(Mathf.Max(p.charge, 0.01f), 1f / 3f);
             p.radius = Mathf.Max(d.size, 0.5f * p.reach);
             double lat = body.GetLatitude(d.world), lon = body.GetLongitude(d.world);
             double alt = body.GetAltitude(d.world), terrain = body.TerrainAltitude(lat, lon, true);
@@ -67,6 +68,7 @@ namespace VolumetricExplosions
             p.dirt = p.ground ? 1f - p.height / Mathf.Max(p.reach, 0.1f) : 0f;
             p.dust = Ground(body, d.world, p.paved);
             p.tint = d.explosive > 0 && d.fuel <= 0 ? 1 : 0;
+            if (d.looks != null) p.wreck = new List<Wreck> { new Wreck { looks = d.looks } };
             return p;
         }
 

@@ -20,6 +20,7 @@ namespace VolumetricExplosions
         public float dry, size, speed, tall, rest;
         public double fuel, oxidizer, explosive;
         public bool taken;
+        public List<GameObject> looks;              // inactive copies of the part's drawn shapes
     }
 
     internal static class Records
@@ -39,10 +40,17 @@ namespace VolumetricExplosions
 
         public static void Hook() { GameEvents.onPartDie.Add(Died); }
 
-        public static void Unhook() { GameEvents.onPartDie.Remove(Died); deaths.Clear(); }
+        public static void Unhook() { GameEvents.onPartDie.Remove(Died); deaths.RemoveAll(Drop); }
 
         /// Drops the records that no explosion took in time.
-        public static void Watch() { deaths.RemoveAll(d => d.taken || Time.frameCount - d.frame > Keep); }
+        public static void Watch() { deaths.RemoveAll(d => d.taken || (Time.frameCount - d.frame > Keep && Drop(d))); }
+
+        /// Destroys the copies of an untaken record's shapes.
+        static bool Drop(Death d)
+        {
+            if (!d.taken && d.looks != null) foreach (GameObject g in d.looks) UnityEngine.Object.Destroy(g);
+            return true;
+        }
 
         static void Died(Part p)
         {
@@ -55,6 +63,14 @@ namespace VolumetricExplosions
                 if (r == null || !kinds.TryGetValue(r.resourceName, out kind)) continue;
                 double kg = r.amount * r.info.density * 1000.0;
                 if (kind == 0) d.fuel += kg; else if (kind == 1) d.oxidizer += kg; else d.explosive += 0.3 * kg;
+            }
+            // The part is gone before the game plays its explosion: its shapes are kept as copies.
+            d.looks = new List<GameObject>();
+            foreach (Renderer r in p.FindModelComponents<Renderer>())
+            {
+                GameObject look = UnityEngine.Object.Instantiate(r.gameObject);
+                look.SetActive(false);
+                d.looks.Add(look);
             }
             Set(d);
         }
