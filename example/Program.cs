@@ -16,7 +16,7 @@ static class Program
         string home = Path.Combine(root, "GameData/VolumetricExplosions/");
         File.Copy(mod.Location, home + "VolumetricExplosions.dll", true);
         AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(mod, home + "VolumetricExplosions.dll", "VolumetricExplosions"));
-        foreach (Assembly host in new[] { typeof(BDArmory.Utils.ObjectPool).Assembly })
+        foreach (Assembly host in new[] { typeof(BDArmory.Utils.ObjectPool).Assembly, typeof(NaturalOcean.Sea).Assembly })
             AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(host, host.Location, host.GetName().Name));
 
         FXMonger monger = new GameObject("FXMonger").AddComponent<FXMonger>();

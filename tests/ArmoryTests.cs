@@ -7,6 +7,7 @@ using BDArmory.FX;
 using BDArmory.Utils;
 using BDArmory.Weapons;
 using BDArmory.Weapons.Missiles;
+using NaturalOcean;
 using UnityEngine;
 using VolumetricExplosions;
 using Xunit;
@@ -47,6 +48,12 @@ public sealed class ArmoryTests : IDisposable
     {
         Assembly bda = typeof(BulletHitFX).Assembly;
         AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(bda, Home + "BDArmory.dll", "BDArmory"));
+    }
+
+    static void WithOcean()
+    {
+        Assembly sea = typeof(Sea).Assembly;
+        AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(sea, Home + "NaturalOcean.dll", "NaturalOcean"));
     }
 
     static int Ours(int kind) { return ((int[])typeof(VolumetricArmory.Volumes).GetField("Ours", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))[kind]; }
@@ -228,6 +235,44 @@ public sealed class ArmoryTests : IDisposable
         int before = Ours(7); // missiles
         Frames.Run(60);
         Assert.Equal(before + 1, Ours(7));
+    }
+
+    [Fact]
+    public void AShellStrikingTheSeaGetsOurSplashAndTheGamesIsSilenced()
+    {
+        WithOcean();
+        var shell = InFlightWith<PooledBullet>(p => ModuleWeapon.bulletPool = p).GetComponent<PooledBullet>();
+        shell.currentPosition = new Vector3(0f, 0f, 10f); shell.currentVelocity = new Vector3(0f, -600f, 0f); shell.bulletMass = 10f; shell.caliber = 155f;
+        var monger = UnityEngine.Object.FindObjectOfType<FXMonger>();
+        monger.splashes = new[] { new GameObject("FX_splash") };
+        monger.splashes[0].AddComponent<KSPParticleEmitter>();
+        Frames.Run(2);
+        int blows = Spray.Blows;
+        // The game plays its splash where the shell met the sea.
+        var splash = UnityEngine.Object.Instantiate(monger.splashes[0], new Vector3(0f, 0f, 10f), Quaternion.identity);
+        Frames.Step();
+        ModuleWeapon.bulletPool = null;
+        Assert.Equal(blows + 1, Spray.Blows);
+        Assert.False(splash.GetComponent<KSPParticleEmitter>().emit);
+    }
+
+    [Fact]
+    public void ATorpedoRunningUnderTheSeaLaysFoam()
+    {
+        WithOcean();
+        InFlightWith<ObjectPool>(p => { });
+        var craft = new GameObject("torpedo").AddComponent<Vessel>();
+        craft.mainBody = FlightGlobals.currentMainBody; craft.altitude = -1d;
+        var part = new GameObject("body").AddComponent<Part>();
+        part.transform.position = new Vector3(0f, -1f, 0f);
+        part.vessel = craft; craft.parts.Add(part);
+        var torpedo = part.AddModule<MissileLauncher>();
+        torpedo.weaponClass = MissileLauncher.WeaponClasses.SLW;
+        torpedo.MissileState = MissileLauncher.MissileStates.Cruise; torpedo.currentThrust = 5f;
+        FlightGlobals.Vessels.Add(craft);
+        int marks = Foam.Marks;
+        Frames.Run(120);
+        Assert.True(Foam.Marks > marks);
     }
 
     [Fact]
