@@ -102,6 +102,24 @@ public sealed class LanriToTests : IDisposable
     }
 
     [Fact]
+    public void ALongSmokeScreenGetsAWindowForTheWholeOfItsPour()
+    {
+        File.WriteAllText(Cfg, shipped.Replace("simulated_air_quality = auto", "simulated_air_quality = medium")); // screens need 48 cells up
+        SmokeFlight f = Fly(false);
+        float pour = Tune.ArmoryScreenPour, drag = Tune.ArmoryScreenDrag;
+        Tune.ArmoryScreenPour = 20f; Tune.ArmoryScreenDrag = 0f; // a 20 s pour, its canister not slowed by the air
+        try
+        {
+            var at = new Vector3d(200, 30, 0);
+            var going = new Vector3d(5, 0, 0);
+            var screen = typeof(SmokeFlight).GetMethod("Screen", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            Assert.True((bool)screen.Invoke(f, new object[] { body, at, (Vector3)going, 7, 0f }));
+            Assert.True(f.Lays(at + going * 19.0)); // where it pours 19 s on
+        }
+        finally { Tune.ArmoryScreenPour = pour; Tune.ArmoryScreenDrag = drag; }
+    }
+
+    [Fact]
     public void ABlastUnderTheSeaThrowsItsSpoutAndSpray()
     {
         SmokeFlight f = Fly(false);

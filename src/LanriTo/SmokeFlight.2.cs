@@ -39,15 +39,19 @@ namespace LanriTo
                     if ((Tune.ArmoryScreenFit > 0.5f ? ScreenAt(body, at, going, since) : LaunchAt(body, at)) == null || !Lays(at, 0f))
                         return false;
                 }
-                // Past 64 entries the whole map is wiped to bound its size. Other canisters then
-                // look new on their next call and are re-registered.
+                // Past 64 entries the canisters whose pour is over are dropped to bound the map's
+                // size; those still pouring keep theirs.
                 if (screensTaken.Count > 64)
-                    screensTaken.Clear();
+                    foreach (int old in new List<int>(screensTaken.Keys))
+                        if (Time.time - screensTaken[old] > Tune.ArmoryScreenPour + 1f)
+                            screensTaken.Remove(old);
                 screensTaken[id] = Time.time;
                 // The take position is kept only for the log written when the pour ends.
                 screenFrom[id] = at;
                 if (pelletsOut.Count > 64)
-                    pelletsOut.Clear();
+                    foreach (int old in new List<int>(pelletsOut.Keys))
+                        if (!screensTaken.ContainsKey(old))
+                            pelletsOut.Remove(old);
                 // Pellets are armed only when pellet looks are on and GroundUnder is above -25.
                 // That means the canister is less than 25 m over the ground, or below it.
                 pelletsOut.Remove(id);
@@ -570,10 +574,11 @@ namespace LanriTo
                 List<Vector4> balls = new List<Vector4>();
                 float pour = Mathf.Max(Tune.ArmoryScreenPour, 0.1f);
                 float reach = Tune.ArmoryScreenLook > 0.5f ? Mathf.Clamp(Tune.ArmoryScreenReach, 0.8f, 1.5f) : 1.2f;
-                // Flies the canister in 0.02 s Euler steps to the pour's end, holding the starting
-                // density and gravity. Each step records a ball in side, up, across coordinates;
-                // at most 400 are kept.
-                for (float t = since; t <= pour + 0.001f && balls.Count < 400; t += 0.02f) {
+                // Flies the canister in Euler steps of 0.02 s, or longer for a pour past 8 s, to the
+                // pour's end, holding the starting density and gravity. Each step records a ball in
+                // side, up, across coordinates; at most 400 are kept.
+                float dt = Mathf.Max(0.02f, (pour - since) / 399f);
+                for (float t = since; t <= pour + 0.001f && balls.Count < 400; t += dt) {
                     float r = reach * ScreenBall(t);
                     double height = Vector3d.Dot(flown, up);
                     double sideways = Vector3d.Dot(flown, side);
@@ -586,8 +591,8 @@ namespace LanriTo
                     acrossMin = Math.Min(acrossMin, acrossways - r);
                     acrossMax = Math.Max(acrossMax, acrossways + r);
                     double speed = vel.magnitude;
-                    vel += (-drag * speed * vel + gee) * 0.02;
-                    flown += vel * 0.02;
+                    vel += (-drag * speed * vel + gee) * dt;
+                    flown += vel * dt;
                 }
                 double midSide = 0.5 * (sideMin + sideMax);
                 double midAcross = 0.5 * (acrossMin + acrossMax);

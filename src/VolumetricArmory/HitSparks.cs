@@ -336,7 +336,7 @@ namespace VolumetricArmory
 				  return ;
 				stock = monger.splashes ;
 				// Copies are made once and kept. They are made again only when the stock count
-				// changes or a copy has been destroyed.
+				// changes or a copy has been destroyed; the copies made before are destroyed then.
 				if ( ours == null || ours.Length != stock.Length || Array.IndexOf ( ours , null ) >= 0 )
 				  {
 					 if ( shelf == null )
@@ -348,11 +348,17 @@ namespace VolumetricArmory
 						   UnityEngine.Object.DontDestroyOnLoad ( root ) ;
 						   shelf = root.transform ;
 						}
+					 if ( ours != null )
+						foreach ( GameObject old in ours )
+						   if ( old != null )
+							 UnityEngine.Object.Destroy ( old ) ;
 					 ours = new GameObject [ stock.Length ] ;
 					 for ( int i = 0 ; i < stock.Length ; i ++ )
 						{
 						   if ( stock [ i ] == null )
-							 { ours = null ;
+							 { for ( int j = 0 ; j < i ; j ++ )
+								 UnityEngine.Object.Destroy ( ours [ j ] ) ;
+							   ours = null ;
 							   return ; }
 						   GameObject copy = UnityEngine.Object.Instantiate ( stock [ i ] , shelf , false ) ;
 						   copy.name = stock [ i ].name + " (Volumetric Armory)" ;
