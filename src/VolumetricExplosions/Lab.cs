@@ -427,7 +427,7 @@ namespace VolumetricExplosions
                             }
                 // A burst needs energy of at least 2. Below that, Burst is not called and now
                 // stays false.
-                bool now = energy >= 2 && flight.Burst(plan.body, plan.world, energy, plan.tint == 1 && burning <= 0.5f, plan.velocity,
+                bool now = energy >= LeastFire && flight.Burst(plan.body, plan.world, energy, plan.tint == 1 && burning <= 0.5f, plan.velocity,
                     false, soot, burning, dirt, pieces);
                 // A ground blast by the water: its spout plumes as well.
                 if (sea && plan.ground)
@@ -862,7 +862,7 @@ namespace VolumetricExplosions
                 // A moving fire: its soot fed to the tubes.
                 if (!tubes || NoOxygen()) return 0;
                 float radius = Mathf.Max(size, 0.3f);
-                float area = 3.1415927f * radius * radius;
+                float area = Mathf.PI * radius * radius;
                 float g = Mathf.Clamp01(grow);
                 // The rate rises from 0.055 to 0.35 per m² as speed reaches 30. Radius 1, speed 15
                 // and grow 1 give 0.2025·π ≈ 0.64, fed as about 28.6 of soot.
@@ -961,7 +961,7 @@ namespace VolumetricExplosions
                 if (!flight.Holds(t.at)) return false;
                 // area uses the raw size while radius is floored at 0.3, so a small trail gives a
                 // small rate but a 0.3 m puff.
-                float area = 3.1415927f * t.size * t.size;
+                float area = Mathf.PI * t.size * t.size;
                 float radius = Mathf.Max(t.size, 0.3f);
                 // The branch order is: burning with no oxygen, unless tint 1, gives soot; burning
                 // gives white or soot with its fire; otherwise, by shade, dark gives soot, light
@@ -1021,7 +1021,7 @@ namespace VolumetricExplosions
                 if (e.amount <= 0.001f && e.fire <= 0.01f) return false;
                 if (!flight.Holds(e.rim)) return false;
                 float radius = Mathf.Max(e.nozzle, 0.3f);
-                float area = 3.1415927f * radius * radius;
+                float area = Mathf.PI * radius * radius;
                 // The running share is clamped to 0–1. Being lit needs it above 0.02 and fire
                 // above 0.01.
                 float shine = Mathf.Clamp01(e.running);
