@@ -63,7 +63,7 @@ namespace VolumetricExplosions
             Death d = Records.Take(world, 10.0) ?? new Death { frame = Time.frameCount, world = world, explosive = 1.0 };
             Plan plan = Plan.Of(d);
             if (plan == null) return;
-            Razing.Blast((Vector3)world, (float)plan.charge, (float)(FlightGlobals.getStaticPressure(world, plan.body) * 1000.0), 1f);
+            Razing.Blast((Vector3)world, plan.charge, (float)(FlightGlobals.getStaticPressure(world, plan.body) * 1000.0), 1f);
             if (!Lab.Blast(plan) && Sites.Count < MostSites) Sites.Add(new Site(plan));
         }
 

@@ -23,7 +23,7 @@ namespace VolumetricExplosions
         public Site(Plan plan)
         {
             World = plan.world;
-            Size = (float)plan.radius;
+            Size = plan.radius;
             Lasts = 10f + 2f * Size;
             Count = 1;
             Marching = Assets.Volume != null ? new Material(Assets.Volume) : null;
@@ -67,7 +67,7 @@ namespace VolumetricExplosions
                 // Fireball radius and time to its light's peak grow with the yield's 0.4 and 0.44 powers.
                 n.Rmax = 66f * Mathf.Pow(Mathf.Max(kilotons, 0.001f), 0.4f);
                 n.tlum = 0.04f * Mathf.Pow(Mathf.Max(kilotons, 0.001f), 0.44f);
-                n.height = (float)plan.height;
+                n.height = plan.height;
                 n.groundKnown = plan.surfacePoint != Vector3d.zero;
                 n.groundWorld = plan.surfacePoint;
                 n.groundReach = 4f * n.Rmax;
