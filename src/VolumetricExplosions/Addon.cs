@@ -106,7 +106,7 @@ namespace VolumetricExplosions
             {
                 Install();
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 Debug.LogError("[VolumetricExplosions] could not install: " + e);
                 if (stock != null) monger.explosions = stock;
@@ -386,8 +386,8 @@ namespace VolumetricExplosions
                 // case, and an unparsable name falls back to KeyCode.B.
                 if (n.TryGetValue("armory_key", ref armoryKey) && !string.IsNullOrEmpty(armoryKey))
                 {
-                    try { ArmoryKey = (KeyCode)System.Enum.Parse(typeof(KeyCode), armoryKey.Trim(), true); }
-                    catch (System.Exception) { ArmoryKey = KeyCode.B; }
+                    try { ArmoryKey = (KeyCode)Enum.Parse(typeof(KeyCode), armoryKey.Trim(), true); }
+                    catch (Exception) { ArmoryKey = KeyCode.B; }
                 }
                 n.TryGetValue("armory_fires", ref ArmoryFires);
                 n.TryGetValue("armory_leaks", ref ArmoryLeaks);

@@ -524,7 +524,7 @@ namespace VolumetricExplosions
             for (int i = 0; i < plumes; i++) order[i] = i;
             // Sorted tallest first, so spout index 0 is the tallest plume and Top is its fall
             // time.
-            System.Array.Sort(order, (a, b) => plan.seaHigh[b].CompareTo(plan.seaHigh[a]));
+            Array.Sort(order, (a, b) => plan.seaHigh[b].CompareTo(plan.seaHigh[a]));
             // Gravity is floored at 0.5, keeping Top and the speeds finite.
             float g = Mathf.Max(plan.gravity, 0.5f);
             var spout = new Spout

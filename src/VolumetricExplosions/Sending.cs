@@ -29,16 +29,16 @@ public static class Sending {
 					if (onEvent == IntPtr.Zero) return false;
 					Sending.send = (Send) Marshal.GetDelegateForFunctionPointer(send, typeof(Send));
 					
-					if (takenSym != IntPtr.Zero) Sending.take = (Take) Marshal.GetDelegateForFunctionPointer(takenSym, typeof(Take));
+					if (takenSym != IntPtr.Zero) take = (Take) Marshal.GetDelegateForFunctionPointer(takenSym, typeof(Take));
 					var setMode = Native.Symbol("vs_mode");
 					var slow = Native.Symbol("vs_slow");
 					if(setMode != IntPtr.Zero){
-						Sending.mode = (Mode) Marshal.GetDelegateForFunctionPointer(setMode, typeof(Mode));
+						mode = (Mode) Marshal.GetDelegateForFunctionPointer(setMode, typeof(Mode));
 						// The module is told the wanted `Way` and answers with the one it uses,
 						// which replaces it.
-						Way = Sending.mode(Way);
+						Way = mode(Way);
 					}
-					if(slow != IntPtr.Zero) Sending.slowest = (Slowest) Marshal.GetDelegateForFunctionPointer(slow, typeof(Slowest));
+					if(slow != IntPtr.Zero) slowest = (Slowest) Marshal.GetDelegateForFunctionPointer(slow, typeof(Slowest));
 					
 					// Stored last, so `Flush` issues nothing unless every step above went through.
 					Sending.onEvent = onEvent;

@@ -7,7 +7,7 @@ namespace VolumetricExplosions {
 // burning source, `Took` tells a source's owner whether its smoke or flame was taken last frame,
 // and `Asked` is raised when the sources are asked for
 public static class Sources {
-	public static Func<Vector3d, double, Sources.Breeze> Wind;
+	public static Func<Vector3d, double, Breeze> Wind;
 	
 	public static Func<Vector3d, double, float> Damp;
 

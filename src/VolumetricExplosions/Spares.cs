@@ -228,7 +228,7 @@ public static class Spares {
 			foreach (var a in drops) a();
 			// Raising `dropped` keeps grids still being cleared from coming back into emptied
 			// pools.
-			Spares.kept = Spares.keptLists = 0L; dropped++;
+			kept = keptLists = 0L; dropped++;
 		}
 		Native.Drop();
 		foreach (var list in textures.Values)
@@ -248,10 +248,10 @@ public static class Spares {
 		int volumes = 0;
 		foreach (var list in textures.Values) volumes += list.Count;
 		// Read under the lock, since the clearing tasks change them.
-		long k, kl; lock (Spares.locked) { k = kept; kl = keptLists; }
+		long k, kl; lock (locked) { k = kept; kl = keptLists; }
 		return (k / 1048576.0).ToString("F1") + " MB of grids, " + (kl / 1048576.0).ToString("F1") + " MB of lists of particles and " + volumes
 			+ " volume textures kept for the next patches; so far " + reused + " grids, " + listsReused + " lists and " + texturesReused + " textures used again, "
-			+ made + " grids, " + listsMade + " lists and " + texturesMade + " textures made new; " + Patches + " patches made (" + Spares.Riding + " riding on ships);" + Kinds();
+			+ made + " grids, " + listsMade + " lists and " + texturesMade + " textures made new; " + Patches + " patches made (" + Riding + " riding on ships);" + Kinds();
 	}
 	
 }

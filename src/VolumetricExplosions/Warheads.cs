@@ -206,7 +206,7 @@ namespace VolumetricExplosions
             if (!changed) return true;
             known.Clear();
             knownGone.Clear();
-            foreach (System.Collections.DictionaryEntry entry in read)
+            foreach (DictionaryEntry entry in read)
             {
                 UnityEngine.Object value = entry.Value as UnityEngine.Object;
                 // Null or destroyed values are kept aside as keys to watch, not as pools.
