@@ -396,32 +396,32 @@ namespace VolumetricExplosions
             }
             side = Vector3.Cross(up, along);
 
-            // hub, ault and into collect the maxima along up, along and side, while h0, s0 and w0
+            // h1, s1 and w1 collect the maxima along up, along and side, while h0, s0 and w0
             // collect the minima, over all eight corners of every box.
-            float hub = float.MinValue;
-            float ault = float.MinValue;
-            float into = float.MinValue;
+            float h1 = float.MinValue;
+            float s1 = float.MinValue;
+            float w1 = float.MinValue;
             w0 = s0 = h0 = float.MaxValue;
             foreach (Box box in measured)
             {
                 for (int k = 0; k < 8; k++)
                 {
                     Vector3 corner = box.Corner(k) - center;
-                    float who = Vector3.Dot(corner, up);
-                    float how = Vector3.Dot(corner, along);
-                    float who0 = Vector3.Dot(corner, side);
-                    h0 = Mathf.Min(h0, who);
-                    hub = Mathf.Max(hub, who);
-                    s0 = Mathf.Min(s0, how);
-                    ault = Mathf.Max(ault, how);
-                    w0 = Mathf.Min(w0, who0);
-                    into = Mathf.Max(into, who0);
+                    float h = Vector3.Dot(corner, up);
+                    float s = Vector3.Dot(corner, along);
+                    float w = Vector3.Dot(corner, side);
+                    h0 = Mathf.Min(h0, h);
+                    h1 = Mathf.Max(h1, h);
+                    s0 = Mathf.Min(s0, s);
+                    s1 = Mathf.Max(s1, s);
+                    w0 = Mathf.Min(w0, w);
+                    w1 = Mathf.Max(w1, w);
                 }
             }
 
             // The terrain under the middle of the footprint, where it lies
             // within the building's height, is taken as its foot.
-            Vector3 mid = center + along * (0.5f * (s0 + ault)) + side * (0.5f * (w0 + into));
+            Vector3 mid = center + along * (0.5f * (s0 + s1)) + side * (0.5f * (w0 + w1));
             // Terrain altitude under the footprint's middle, expressed relative to the building
             // position's altitude.
             double ground = body.TerrainAltitude(body.GetLatitude(mid), body.GetLongitude(mid));
@@ -429,15 +429,15 @@ namespace VolumetricExplosions
             // Used as the foot only when it lies strictly between the lowest and highest corners.
             // For example, corners from -5 to 30 with terrain at -2 give h0 = -2 and tall = 32;
             // terrain at -8 leaves h0 at -5.
-            if (beneath > h0 && beneath < hub)
+            if (beneath > h0 && beneath < h1)
             {
                 h0 = beneath;
             }
 
             // Height is at least 1 m, even for flat or degenerate shapes.
-            tall = Mathf.Max(1f, hub - h0);
-            length = ault - s0;
-            wide = into - w0;
+            tall = Mathf.Max(1f, h1 - h0);
+            length = s1 - s0;
+            wide = w1 - w0;
             return true;
         }
 
@@ -885,9 +885,9 @@ namespace VolumetricExplosions
                 }
                 int pairs = 0;
                 int parts = 0;
-                // crewed counts vessels with at least one overlapping part; parts counts parts
+                // vessels counts vessels with at least one overlapping part; parts counts parts
                 // with at least one overlapping collider.
-                int crewed = 0;
+                int vessels = 0;
                 foreach (Vessel v in FlightGlobals.VesselsLoaded)
                 {
                     if (v == null || v.packed || v.parts == null)
@@ -936,12 +936,12 @@ namespace VolumetricExplosions
                     }
                     if (parts > before)
                     {
-                        crewed++;
+                        vessels++;
                     }
                 }
                 if (parts > 0)
                 {
-                    Addon.Log("the ruin of " + name + " came into being inside " + parts + " parts of " + crewed
+                    Addon.Log("the ruin of " + name + " came into being inside " + parts + " parts of " + vessels
                               + " craft: they fall into it, not thrown out (" + pairs + " pairs of shapes let through)");
                 }
             }
@@ -959,9 +959,9 @@ namespace VolumetricExplosions
         // taken as overlapping.
         private static bool Inside(Collider a, Collider b)
         {
-            MeshCollider moi = a as MeshCollider;
-            MeshCollider other = b as MeshCollider;
-            if (moi != null && !moi.convex && other != null && !other.convex)
+            MeshCollider meshA = a as MeshCollider;
+            MeshCollider meshB = b as MeshCollider;
+            if (meshA != null && !meshA.convex && meshB != null && !meshB.convex)
             {
                 return true;
             }
