@@ -63,14 +63,14 @@ namespace VolumetricExplosions
                         foreach (var e in ps)
                         {
                             if (e == null) { continue; }
-                            Vector3 kept = e.transform.lossyScale;   // prefabs carry shrunk ancestors
+                            Vector3 scale = e.transform.lossyScale;   // prefabs carry shrunk ancestors
                             // For example, radius 0.5 is floored to 1, and with scale x of 3 the
                             // width becomes 3, inside the 1.5 to 8 clamp; height uses scale y and
                             // a 1 to 5 clamp.
                             float neck = Mathf.Max(e.shape.radius, 1f);
                             nz.Add(e.transform);
-                            wide.Add(Mathf.Clamp(neck * Mathf.Abs(kept.x), 1.5f, 8f));
-                            tall.Add(Mathf.Clamp(neck * Mathf.Abs(kept.y), 1f, 5f));
+                            wide.Add(Mathf.Clamp(neck * Mathf.Abs(scale.x), 1.5f, 8f));
+                            tall.Add(Mathf.Clamp(neck * Mathf.Abs(scale.y), 1f, 5f));
                         }
                     }
                 }
@@ -112,7 +112,7 @@ namespace VolumetricExplosions
                 Vector3 up = home != null ? (Vector3)FlightGlobals.getUpAxis(home, centre) : tr.up;
                 Vector3 k = tr.lossyScale;
                 Vector3 z = pad.grate.size;
-                Vector3[] end = { tr.right, tr.up, tr.forward };
+                Vector3[] axes = { tr.right, tr.up, tr.forward };
                 // Half-extents are in world metres: collider size times world scale, halved, with
                 // Abs keeping mirrored scales positive.
                 float[] half = { 0.5f * Mathf.Abs(z.x * k.x), 0.5f * Mathf.Abs(z.y * k.y),
@@ -122,23 +122,23 @@ namespace VolumetricExplosions
                 int n = 0;
                 for (int i2 = 1; i2 < 3; i2++)
                 {
-                    if (Mathf.Abs(Vector3.Dot(end[i2], up)) > Mathf.Abs(Vector3.Dot(end[n], up))) { n = i2; }
+                    if (Mathf.Abs(Vector3.Dot(axes[i2], up)) > Mathf.Abs(Vector3.Dot(axes[n], up))) { n = i2; }
                 }
                 // These are the two indexes other than n: n=0 gives 1 and 2, n=1 gives 0 and 2,
                 // n=2 gives 0 and 1.
                 int a = n == 0 ? 1 : 0;   // the other two
                 int b = n == 2 ? 1 : 2;
-                float sign = Vector3.Dot(end[n], up) >= 0f ? 1f : -1f;
+                float sign = Vector3.Dot(axes[n], up) >= 0f ? 1f : -1f;
 
                 // Stepping half the normal extent toward up puts middle on the grate's upper face,
                 // even when the normal axis points down.
-                pad.middle = centre + end[n] * (sign * half[n]);
+                pad.middle = centre + axes[n] * (sign * half[n]);
                 pad.up = up;
                 // The side axes are flattened onto the level plane, so Overlap measures across the
                 // ground.
-                pad.axisA = Vector3.ProjectOnPlane(end[a], up).normalized;
+                pad.axisA = Vector3.ProjectOnPlane(axes[a], up).normalized;
                 pad.halfA = half[a];
-                pad.axisB = Vector3.ProjectOnPlane(end[b], up).normalized;
+                pad.axisB = Vector3.ProjectOnPlane(axes[b], up).normalized;
                 pad.halfB = half[b];
             }
         }
