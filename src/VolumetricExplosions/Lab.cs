@@ -617,12 +617,12 @@ namespace VolumetricExplosions
             if (top <= 0.01f) return new Vector3(0.97f, 0.92f, 0.84f);
             // Example: ground (0.4, 0.3, 0.2) gives shares 1, 0.75 and 0.5, which become 0.97,
             // 0.897 and 0.825.
-            return new Vector3(Sends(ground.r / top), Sends(ground.g / top), Sends(ground.b / top));
+            return new Vector3(Brightened(ground.r / top), Brightened(ground.g / top), Brightened(ground.b / top));
         }
         /// <summary>
         /// A share from 0 to 1 maps to 0.679–0.97, so a missing channel keeps 70% of the brightest.
         /// </summary>
-        static float Sends(float share) { return 0.97f * (1f - 0.3f * (1f - Mathf.Clamp01(share))); }
+        static float Brightened(float share) { return 0.97f * (1f - 0.3f * (1f - Mathf.Clamp01(share))); }
 
         // The exhaust kind of a fuel, scaled by how much smoke it gives (rounded to
         // steps of 0.05), kept per fuel so it is not made again every step.

@@ -593,12 +593,12 @@ namespace VolumetricExplosions
                         continue;
                     }
                     string written = one.Written();
-                    string write = match.Groups[4].Value;
+                    string was = match.Groups[4].Value;
                     // The comment is kept at its column where the new value leaves room. For
                     // example, old "1.6" with 5 spaces before "//" and new "2" give a gap of 3 + 5
                     // - 1 = 7; a longer value still leaves at least one space.
                     string gap = match.Groups[6].Success
-                        ? new string(' ', Math.Max(1, write.Length + match.Groups[5].Value.Length - written.Length))
+                        ? new string(' ', Math.Max(1, was.Length + match.Groups[5].Value.Length - written.Length))
                         : "";
                     lines[i] = match.Groups[1].Value + match.Groups[2].Value + match.Groups[3].Value
                         + written + gap + (match.Groups[6].Success ? match.Groups[6].Value : "");

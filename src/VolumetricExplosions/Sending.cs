@@ -18,14 +18,14 @@ public static class Sending {
 				try {
 					if (SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Vulkan || !Settings.Native || !Native.Ready) return false;
 					var send = Native.Symbol("vs_send");
-					var ready = Native.Symbol("vs_event");
+					var eventSym = Native.Symbol("vs_event");
 					var takenSym = Native.Symbol("vs_take");
 					// `vs_send` and `vs_event` are needed; `vs_take`, `vs_mode` and `vs_slow` only
 					// add the report, the mode and the slowest events.
-					if (send == IntPtr.Zero || ready == IntPtr.Zero) return false;
+					if (send == IntPtr.Zero || eventSym == IntPtr.Zero) return false;
 					// `vs_event` gives the native function that `GL.IssuePluginEvent` runs on the
 					// render thread; zero means there is none.
-					IntPtr onEvent = ((Pointer) Marshal.GetDelegateForFunctionPointer(ready, typeof(Pointer))) ();
+					IntPtr onEvent = ((Pointer) Marshal.GetDelegateForFunctionPointer(eventSym, typeof(Pointer))) ();
 					if (onEvent == IntPtr.Zero) return false;
 					Sending.send = (Send) Marshal.GetDelegateForFunctionPointer(send, typeof(Send));
 					

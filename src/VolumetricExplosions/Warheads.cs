@@ -55,7 +55,7 @@ namespace VolumetricExplosions
         const string typeName = "BDArmory.FX.ExplosionFx";
         const string poolsName = "explosionFXPools";
         const string pooledName = "pool";
-        const string difference = "StartTime";
+        const string startName = "StartTime";
 
         /// <summary>
         /// Checks only that the type exists; Look also needs the fields and properties.
@@ -105,7 +105,7 @@ namespace VolumetricExplosions
                     // The pool field is looked for on the dictionary's value type, its second
                     // generic argument.
                     pooled = arguments != null && arguments.Length == 2 ? arguments[1].GetField(pooledName, BindingFlags.Public | BindingFlags.Instance) : null;
-                    began = Reader<float>(type, difference);
+                    began = Reader<float>(type, startName);
                     power = Reader<float>(type, "Power");
                     caliber = Reader<float>(type, "Caliber");
                     source = Reader<string>(type, "ExplosionSource");
