@@ -391,8 +391,7 @@ namespace VolumetricExplosions
             // flattened, is used instead.
             if (longest <= 0f)
             {
-                Vector3 fwd = Vector3.ProjectOnPlane(b.transform.forward, up);
-                along = fwd.normalized;
+                along = Vector3.ProjectOnPlane(b.transform.forward, up).normalized;
             }
             side = Vector3.Cross(up, along);
 

@@ -199,10 +199,10 @@ public static class Spares {
 			
 			Texture3D[] old = list.ToArray();
 		
-			for (int i = 0; i < old.Length; i++) { if (old[i] != null && Sending.Known(old[i])) {  var found = old[i];
+			for (int i = 0; i < old.Length; i++) { if (old[i] != null && Sending.Known(old[i])) {
 				// `ToArray` lists the top first, so pushing from the last back keeps the order,
 				// without the one taken and without destroyed ones.
-				list.Clear(); for (int k = old.Length - 1; k >= 0; k--) { if (k != i && old[k] != null) {list.Push(old[k]);} } return found; } }
+				list.Clear(); for (int k = old.Length - 1; k >= 0; k--) { if (k != i && old[k] != null) {list.Push(old[k]);} } return old[i]; } }
 		}
 		
 		// Destroyed textures compare equal to null and are passed over.
