@@ -164,7 +164,7 @@ namespace VolumetricExplosions
             // The game receives a shallow copy that holds the same GameObjects. Changing slots in
             // the game's array therefore cannot alter the cached ours array.
             monger.explosions = (GameObject[])ours.Clone();
-            Log("v0.14.2 ready (quality " + Settings.Quality + ", up to " +
+            Log("v" + Version + " ready (quality " + Settings.Quality + ", up to " +
                 Settings.MaxParticles + " particles, " + Air.Threads + " threads)");
         }
 
