@@ -457,7 +457,7 @@ namespace VolumetricArmory
         {
             for (Type t = type; t != null; t = t.BaseType)
             {
-                FieldInfo f = t.GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly);
+                FieldInfo f = t.GetField(name, Any);
                 if (f != null) return f;
             }
             return null;
@@ -471,7 +471,7 @@ namespace VolumetricArmory
         {
             for (Type t = type; t != null; t = t.BaseType)
             {
-                PropertyInfo p = t.GetProperty(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly);
+                PropertyInfo p = t.GetProperty(name, Any);
                 if (p != null) return p.GetGetMethod(true);
             }
             return null;
