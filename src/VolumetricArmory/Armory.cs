@@ -442,7 +442,7 @@ namespace VolumetricArmory
     }
 
     /// <summary>
-    ///     Lire un champ sans code sur mesure pour chacun.
+    ///     Reads a field without hand-written code for each one.
     ///     </summary>
     internal static class Getter
     {
@@ -510,7 +510,7 @@ namespace VolumetricArmory
             if (field == null || field.IsStatic)
                 if (get == null || get.IsStatic) return null;
             Type returns = field != null ? field.FieldType : get.ReturnType;
-            if (!Fits(returns, typeof(T))) return null; // on refuse, plutot que de lire n'importe quoi
+            if (!Fits(returns, typeof(T))) return null; // refused, rather than reading just anything
             try
             {
                 // Owning the method by the target type and skipping visibility lets the emitted
