@@ -639,7 +639,7 @@ namespace VolumetricArmory
             bool drawn = Feed.Burn(f.Id, point, Leaning(up, going), going, puff, puff * 4.5f,
                 0.35f * shown, air == 2 ? 0f : 0.7f * shown,
                 0.07f, 0.25f, 14f, 0,
-                fits ? shown : 0f, p.transform, 2);
+                fits ? shown : 0f, p.transform, Feed.Burning);
             Answer(f, drawn, fits, cutting, air == 2);
         }
 
@@ -684,7 +684,7 @@ namespace VolumetricArmory
             float diameter = Mathf.Clamp(0.05f * Mathf.Abs(t.lossyScale.x), 0.05f, 0.5f);
             bool drawn = Feed.Burn(f.Id, t.position + up * 0.1f, up, going,
                 diameter, 1.5f, 0.7f,
-                0.35f, 0.82f, 0f, 4f, 0, 0f, null, 4);
+                0.35f, 0.82f, 0f, 4f, 0, 0f, null, Feed.Spray);
             Answer(f, drawn, Feed.Knows, cutting, false);
         }
 
@@ -737,7 +737,7 @@ namespace VolumetricArmory
             bool drawn = Feed.Burn(f.Id, point, Leaning(up, going), going, puff, puff * 4.5f,
                 0.35f * strength, air == 2 ? 0f : 0.6f * strength,
                 0.07f, 0.25f, 12f, 0,
-                fits ? strength : 0f, p.transform, 2);
+                fits ? strength : 0f, p.transform, Feed.Burning);
             Answer(f, drawn, fits, cutting, air == 2);
         }
 
@@ -843,7 +843,7 @@ namespace VolumetricArmory
             bool sent = !air && Feed.Tube(f.Id, point, -t.forward, going, thrust, length);
             bool drawn = !air && Feed.Burn(f.Id, point, -t.forward, going, length,
                 Armory.SolidFlame(length), 1f, sent ? 0f : 0.8f, 0.82f, 0.06f, 10f, 1,
-                0f, null, 1);
+                0f, null, Feed.Engine);
 
             Answer(f, drawn, Feed.Knows, cutting, air | sent);
         }
@@ -867,7 +867,7 @@ namespace VolumetricArmory
             // when FlareTube took the flare.
             bool drawn = Feed.Burn(f.Id, point, moving > 1f ? -going / moving : Vector3.up, going,
                 0.12f, 0.6f, 1f, sent ? 0f : 0.5f,
-                0.85f, 0f, 10f, 1, 0f, null, 1);
+                0.85f, 0f, 10f, 1, 0f, null, Feed.Engine);
             Answer(f, drawn, Feed.Knows, cutting, sent);
         }
 
@@ -1048,7 +1048,7 @@ namespace VolumetricArmory
                     now - m.Lit < 0.25f);
                 bool sent = !air && Feed.Tube(m.Id, nozzle, -t.forward, v.srf_velocity, thrust * Mathf.Clamp01(throttle), length);
                 bool drawn = Feed.Burn(m.Id, nozzle, -t.forward, v.srf_velocity, length, flame,
-                    throttle, (air || sent) ? 0f : 1f, 0.82f, 0.06f, 16f, 1, fits ? throttle : 0f, t, 1);
+                    throttle, (air || sent) ? 0f : 1f, 0.82f, 0.06f, 16f, 1, fits ? throttle : 0f, t, Feed.Engine);
 
                 // The same reading as in Answer, applied to the launcher's own fields.
                 int took = fits ? Feed.Took(m.Id) : -1;
