@@ -207,7 +207,7 @@ namespace VolumetricArmory
             wakes = () => Splashes.Rise(now);
             chaff = () => ChaffClouds.Step(now);
             sparks = HitSparks.Step;
-            crackle = () => { if ((bool)Armory.Hits) HitSparks.Crackle(now); };
+            crackle = () => { if (Armory.Hits) HitSparks.Crackle(now); };
         }
 
         void Start()
@@ -265,7 +265,7 @@ namespace VolumetricArmory
         void Update()
         {
             if (!hooked) return;
-            if ((bool)Armory.On && Armory.KeyPressed) Flip();
+            if (Armory.On && Armory.KeyPressed) Flip();
             // Shows everything when the renderer has not called Asked for more than two frames and
             // the game is not paused (deltaTime above zero). Example: Asked last ran at frame 100,
             // so at frame 103 the gap is 3 and ShowAll runs.
@@ -276,8 +276,8 @@ namespace VolumetricArmory
         {
             // Toggles between the volumes and the add-on's own effects, then posts a 2.5 s notice.
             // The notice sits inside try, so a failure there leaves the switch in place.
-            Armory.Choose(!(bool)Armory.Ours);
-            try { ScreenMessages.PostScreenMessage((bool)Armory.Ours ? "BD Armory's effects: ours" : "BD Armory's effects: its own", 2.5f, ScreenMessageStyle.UPPER_LEFT); } catch (Exception) { }
+            Armory.Choose(!Armory.Ours);
+            try { ScreenMessages.PostScreenMessage(Armory.Ours ? "BD Armory's effects: ours" : "BD Armory's effects: its own", 2.5f, ScreenMessageStyle.UPPER_LEFT); } catch (Exception) { }
         }
 
         // Called by the renderer once a frame. Each pass runs under its own guard, so one that throws
@@ -312,7 +312,7 @@ namespace VolumetricArmory
             }
             // Recut has to finish before the passes, because they all read cutWas for the whole
             // frame.
-            bool cutting = (bool)Armory.Cut;
+            bool cutting = Armory.Cut;
             if (cutting != cutWas) { cutWas = cutting; Recut(cutting); }
             // The first argument indexes failed, so each pass logs its own first error even if
             // another pass also throws.
@@ -392,7 +392,7 @@ namespace VolumetricArmory
             var flames = Bda.PoolList(pool);
             if (flames == null) return;
             // A null switch counts as wanted.
-            bool mine = wanted == null || (bool)wanted;
+            bool mine = wanted == null || wanted;
             for (int j = 0; j < flames.Count; j++)
             {
                 GameObject g = flames[j];
@@ -504,7 +504,7 @@ namespace VolumetricArmory
                         f.Smoke = Hidden.Of(f.Go, FlareSmokeOf);
                         break;
                     default:
-                        f.Smoke = Hidden.Of(f.Go, (Func<KSPParticleEmitter, bool>)null);
+                        f.Smoke = Hidden.Of(f.Go, null);
                         break;
                 }
             }
@@ -966,7 +966,7 @@ namespace VolumetricArmory
             // Needs the state and throttle readers. Torpedoes are still handled when the missiles
             // switch is off, but only as wakes.
             if (Bda.MissileState == null || Bda.MissileThrottle == null) return;
-            bool mine = Armory.Missiles == null || (bool)Armory.Missiles;
+            bool mine = Armory.Missiles == null || Armory.Missiles;
             bool cutting = cutWas;
 
             for (int i = 0; i < launchers.Count; i++)
@@ -1113,7 +1113,7 @@ namespace VolumetricArmory
             // Needs a fired-count reader. When the switch is off, or a module is gone, the smoke
             // is shown.
             if (Bda.GunFired == null) return;
-            bool mine = Armory.Guns == null || (bool)Armory.Guns;
+            bool mine = Armory.Guns == null || Armory.Guns;
             bool cutting = cutWas;
             for (int i = 0; i < guns.Count; i++)
             {
@@ -1418,7 +1418,7 @@ namespace VolumetricArmory
 
                     // Each such object is hidden once, and heldKeys keeps a later frame from
                     // holding it again.
-                    var held = new HeldFx { Go = it, It = e, Key = key, Start = began, Own = Hidden.Of(it, (Func<KSPParticleEmitter, bool>)null) };
+                    var held = new HeldFx { Go = it, It = e, Key = key, Start = began, Own = Hidden.Of(it, null) };
                     held.Own.Set(true, cutting);
                     heldFx.Add(held);
                     heldKeys.Add(key);
@@ -1586,8 +1586,8 @@ namespace VolumetricArmory
             // Reasons come first, in this order: a failed lookup, the add-on switched off (an
             // empty line), its own effects chosen, the feed not ready.
             if (Why.Length > 0) { Report = Why; return; }
-            if (!(bool)Armory.On) { Report = ""; return; }
-            if (!(bool)Armory.Ours) { Report = "BD Armory's own effects are drawn (switched to them)."; return; }
+            if (!Armory.On) { Report = ""; return; }
+            if (!Armory.Ours) { Report = "BD Armory's own effects are drawn (switched to them)."; return; }
             if (!Feed.Ready()) { Report = "Volumetric Explosions cannot draw volumes here: BD Armory's own effects are left."; return; }
 
             // Counts what is live: active pool members, burning missiles, firing guns and fired
