@@ -332,15 +332,15 @@ namespace VolumetricArmory
         static void Guarded(int which, Action what)
         {
             try { what(); }
-            catch (Exception kept)
+            catch (Exception ex)
             {
                 // Only the type name is stored, and its presence stops repeats. failed is static
                 // and nothing in this class clears it, so a pass that throws every frame is logged
                 // once while the game runs.
                 if (failed[which] == null)
                 {
-                    failed[which] = kept.GetType().Name;
-                    Armory.Log("failed (" + which + "): " + kept);
+                    failed[which] = ex.GetType().Name;
+                    Armory.Log("failed (" + which + "): " + ex);
                 }
             }
         }
@@ -389,13 +389,13 @@ namespace VolumetricArmory
         {
             if (pool == null || type == null) return;
             // Pools whose list cannot be read are skipped whole.
-            var flames = Bda.PoolList(pool);
-            if (flames == null) return;
+            var members = Bda.PoolList(pool);
+            if (members == null) return;
             // A null switch counts as wanted.
             bool mine = wanted == null || wanted;
-            for (int j = 0; j < flames.Count; j++)
+            for (int j = 0; j < members.Count; j++)
             {
-                GameObject g = flames[j];
+                GameObject g = members[j];
                 if (g == null || !g.activeInHierarchy) continue;
                 int key = g.GetInstanceID();
                 Fx f;
@@ -697,10 +697,10 @@ namespace VolumetricArmory
             // left still counts as 40.
             if (p == null || rate <= 0f) return 0f;
             float litres = 0f;
-            PartResourceList all = p.Resources;
-            for (int i = 0; i < all.Count; i++)
+            PartResourceList resources = p.Resources;
+            for (int i = 0; i < resources.Count; i++)
             {
-                PartResource r = all[i];
+                PartResource r = resources[i];
                 if (r == null || r.info == null || r.amount <= 0d) continue;
                 switch (r.resourceName)
                 {
@@ -1398,11 +1398,11 @@ namespace VolumetricArmory
             for (int p = 0; p < emitterPools.Count; p++)
             {
                 if (!Of(emitterKeys[p], b.Paths)) continue;
-                var all = Bda.PoolList(emitterPools[p]);
-                if (all == null) continue;
-                for (int j = 0; j < all.Count; j++)
+                var members = Bda.PoolList(emitterPools[p]);
+                if (members == null) continue;
+                for (int j = 0; j < members.Count; j++)
                 {
-                    GameObject it = all[j];
+                    GameObject it = members[j];
                     if (it == null || !it.activeInHierarchy) continue;
                     int key = it.GetInstanceID();
                     if (heldKeys.Contains(key)) continue;
