@@ -152,11 +152,11 @@ internal static class ChaffClouds
 			if (light > 0.5f) {
 				// Half vector between the sun and the viewer. A fibre glints when its turning axis
 				// is perpendicular to it.
-				var toViewer = toSun + (toEye - local).normalized;
-				var m = (float)Math.Sqrt(toViewer.sqrMagnitude);
+				var half = toSun + (toEye - local).normalized;
+				var m = (float)Math.Sqrt(half.sqrMagnitude);
 				if (m > 1.0E-04f) {
 					float angle = c.Spin[i] * t + c.Phase[i];
-					float spin = (float)(Math.Cos(angle) * Vector3.Dot(c.Lie[i], toViewer) + Math.Sin(angle) * Vector3.Dot(c.Across[i], toViewer)) / m;
+					float spin = (float)(Math.Cos(angle) * Vector3.Dot(c.Lie[i], half) + Math.Sin(angle) * Vector3.Dot(c.Across[i], half)) / m;
 					// Sharp narrows the glint: a normalised dot of 0.1 gives exp(-2.8) ≈ 0.06.
 					flash = Mathf.Exp(-spin * spin * Sharp);
 				}

@@ -66,7 +66,7 @@ namespace VolumetricArmory
 				// less give 6 sparks, and the count reaches its cap of 40 from about 90 mm.
 				int count = Mathf.Clamp ( Mathf.RoundToInt ( 4 + 0.4f * size ) , 6 , 40 ) ;
 				float speed = 7 + 0.12f * size ;
-				float big2 = big ? 1.4f : 1 ;
+				float scale = big ? 1.4f : 1 ;
 				Vector3 from = frame.InverseTransformPoint ( at + normal * 0.05f ) ;
 
 				for ( int i = 0 ; i < count ; i ++ )
@@ -79,8 +79,8 @@ namespace VolumetricArmory
 								{
 								   position = from ,
 								   velocity = frame.InverseTransformDirection ( leaving * ( speed * UnityEngine.Random.Range ( 0.4f , 1.6f ) ) + carried ) ,
-								   startLifetime = UnityEngine.Random.Range ( 0.15f , 0.8f ) * big2 ,
-								   startSize = UnityEngine.Random.Range ( 0.04f , 0.09f ) * big2 ,
+								   startLifetime = UnityEngine.Random.Range ( 0.15f , 0.8f ) * scale ,
+								   startSize = UnityEngine.Random.Range ( 0.04f , 0.09f ) * scale ,
 								   startColor = new Color32 ( 255 , 240 , 205 , 255 )
 								} ;
 					 sparks.Emit ( spark , 1 ) ;
@@ -483,20 +483,20 @@ namespace VolumetricArmory
 			 }
 
 		  // The component looked for on each pooled object, kept by the object's id; cleared past 20000.
-		  static readonly Dictionary < int , Component > parts = new Dictionary < int , Component > ( ) ;
+		  static readonly Dictionary < int , Component > components = new Dictionary < int , Component > ( ) ;
 
 		  static Component Of ( GameObject go , Type type )
 			 {
 				var key = go.GetInstanceID ( ) ;
 				// A destroyed component compares as null, so it is looked up again. A null found
 				// is stored too but is looked up again on the next call.
-				if ( parts.TryGetValue ( key , out Component c ) && c != null )
+				if ( components.TryGetValue ( key , out Component c ) && c != null )
 				  return c ;
 				c = go.GetComponent ( type ) ;
 				// The whole cache is dropped past 20000 entries to keep it bounded.
-				if ( parts.Count > 20000 )
-				  parts.Clear ( ) ;
-				parts [ key ] = c ;
+				if ( components.Count > 20000 )
+				  components.Clear ( ) ;
+				components [ key ] = c ;
 				return c ;
 			 }
 
