@@ -1259,11 +1259,11 @@ namespace VolumetricArmory
 
             for (int i = 0; i < nukePools.Count; i++)
             {
-                var g = Bda.PoolList(nukePools[i]);
-                if (g == null) continue;
-                for (int j = 0; j < g.Count; j++)
+                var members = Bda.PoolList(nukePools[i]);
+                if (members == null) continue;
+                for (int j = 0; j < members.Count; j++)
                 {
-                    GameObject it = g[j];
+                    GameObject it = members[j];
                     if (it == null || !it.activeInHierarchy) continue;
                     int key = it.GetInstanceID();
                     Bomb b;
