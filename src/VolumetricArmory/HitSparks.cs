@@ -242,10 +242,10 @@ namespace VolumetricArmory
 				// the holder stays with the ground as the body turns and the world's origin
 				// shifts.
 				Vector3d at = body.GetWorldSurfacePosition ( lat , lon , alt ) ;
-				Vector3 up = ( Vector3 ) ( at - body.position ).normalized ;
+				Vector3 up = ( at - body.position ).normalized ;
 				// The holder's local y is turned to point up, away from the body's centre; the
 				// force set in Anchor pulls along local -y.
-				holder.transform.SetPositionAndRotation ( ( Vector3 ) at , Quaternion.FromToRotation ( Vector3.up , up ) ) ;
+				holder.transform.SetPositionAndRotation ( at , Quaternion.FromToRotation ( Vector3.up , up ) ) ;
 			 }
 		}
 
@@ -413,7 +413,7 @@ namespace VolumetricArmory
 					 Last = "the game's own: no sea of Natural Ocean's drawn" ;
 					 return 0 ;
 				  }
-				Vector3 up = ( Vector3 ) FlightGlobals.getUpAxis ( body , at ) ;
+				Vector3 up = FlightGlobals.getUpAxis ( body , at ) ;
 				float now = Time.time ;
 				// Returns 2 and makes nothing when a fresh explosion is already at the spot.
 				// Otherwise it returns 1 for ours and 0 for the game's own.
@@ -693,7 +693,7 @@ namespace VolumetricArmory
 				  return 1 ;
 				// The spread widens to its cap of 12 at age 3.2.
 				float spread = Mathf.Min ( 2 + 2.5f * age , 12 ) ;
-				Vector3 up = ( Vector3 ) FlightGlobals.getUpAxis ( body , at ) ;
+				Vector3 up = FlightGlobals.getUpAxis ( body , at ) ;
 				Vector3 tangent = Vector3.Cross ( up , body.transform.up ).normalized ;
 				Vector3 binormal = Vector3.Cross ( tangent , up ) ;
 				var sideways = UnityEngine.Random.insideUnitCircle * spread ;

@@ -624,7 +624,7 @@ namespace VolumetricArmory
             // start, 0.1/0.4 + 0.3 = 0.55, times strength.
             float shown = Mathf.Clamp01((now - f.Began) / 0.4f + Hold) * strength;
             Vector3 point = t.position;
-            Vector3 up = (Vector3)FlightGlobals.getUpAxis(v.mainBody, point);
+            Vector3 up = FlightGlobals.getUpAxis(v.mainBody, point);
             Vector3d going = GoingOf(p, v);
 
             float puff = Mathf.Clamp(0.6f * scale, 0.25f, 2f);
@@ -728,7 +728,7 @@ namespace VolumetricArmory
             // puff 0.7. With Size0 at 0, strength is 1.
             float strength = f.Size0 > 0f ? Mathf.Clamp01(size / f.Size0) : 1f;
             Vector3 point = f.Go.transform.position;
-            Vector3 up = (Vector3)FlightGlobals.getUpAxis(v.mainBody, point);
+            Vector3 up = FlightGlobals.getUpAxis(v.mainBody, point);
             Vector3d going = GoingOf(p, v);
             float puff = Mathf.Clamp(0.35f * size, 0.1f, 1.5f);
 
