@@ -8,18 +8,18 @@ namespace VolumetricArmory {
 
     // A component for the stock effect prefabs. When the splash library has made its own
     // splash at this position, the stock effect is silenced: its emitters stop, its renderers
-    // are hidden, and over liquid its sounds are muted.
+    // are hidden, and when ours is loud its sounds are muted.
     public sealed class SplashStandIn : MonoBehaviour
     {
         private void Start()
         {
             int made;
-            bool liquid;
+            bool loud;
 
             try {
-                made = Splashes.Made(transform.position, out liquid);
+                made = Splashes.Made(transform.position, out loud);
             } catch (System.Exception ex) {
-                // The failure goes to the library, and the return keeps made and liquid, which are
+                // The failure goes to the library, and the return keeps made and loud, which are
                 // unassigned here, from being read.
                 Splashes.Failed(ex);
 
@@ -44,7 +44,7 @@ namespace VolumetricArmory {
                 r.enabled = false;
             }
 
-            if (liquid) {
+            if (loud) {
                 foreach (AudioSource source in GetComponentsInChildren<AudioSource>(true)) {
                     source.mute = true;
                 }
