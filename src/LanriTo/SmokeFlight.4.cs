@@ -497,7 +497,7 @@ namespace LanriTo
                 br.Seed = 100f * UnityEngine.Random.value;
                 b.Brands.Add(br);
             }
-            Debug.Log("[LanriTo] the blast throws " + n + " burning fragments, the fastest at " + speed.ToString("F0") + " m/s, " + b.Shells.Count + " parts' shapes (p110b)");
+            Debug.Log("[LanriTo] the blast throws " + n + " burning fragments, the fastest at " + speed.ToString("F0") + " m/s, " + b.Shells.Count + " parts' shapes");
         }
 
         /// <summary>
@@ -530,7 +530,7 @@ namespace LanriTo
                 if (shells.Count > 0 && !b.Borrowed)
                 {
                     b.Borrowed = true;
-                    Debug.Log("[LanriTo] a blast with no parts' shapes borrows " + shells.Count + " of a blast " + best.ToString("F0") + " m off for its fragments (p110b)");
+                    Debug.Log("[LanriTo] a blast with no parts' shapes borrows " + shells.Count + " of a blast " + best.ToString("F0") + " m off for its fragments");
                 }
             }
             bool shard = Tune.BrandShards > 0.5f && MakeShard != null && shells.Count > 0;

@@ -74,8 +74,8 @@ namespace LanriTo {
         b.DustDone = new float[4];
         float jets = w.JetShare(b);
         Debug.Log("[LanriTo] the burst shakes " + ((ground + 1000f * b.Dirt * (1f - jets)) / 1000f).ToString("F1") +
-          " kg of dust loose from the ground, laid as its wave goes out (p106)" +
-          (jets > 0f ? "; " + (b.Dirt * jets).ToString("F1") + " kg more goes up in jets of earth (p136)" : ""));
+          " kg of dust loose from the ground, laid as its wave goes out" +
+          (jets > 0f ? "; " + (b.Dirt * jets).ToString("F1") + " kg more goes up in jets of earth" : ""));
       }
       CelestialBody body = w.Body;
       // The wave front moves at the ideal-gas sound speed sqrt(γ·8.314·T/M). Without an atmosphere

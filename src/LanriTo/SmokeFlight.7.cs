@@ -294,7 +294,7 @@ namespace LanriTo
                                   + sp.High[0].ToString("F0") + " m (its water at the top in " + sp.Top.ToString("F1")
                                   + " s), " + sp.Water.ToString("F0") + " kg of fine water, " + sp.Soot.ToString("F1")
                                   + " kg of the explosive's soot, " + sp.Reach.ToString("F1") + " m reach"
-                                  + (sp.Under ? ", under the water" : ", at the surface") + " (p169e)");
+                                  + (sp.Under ? ", under the water" : ", at the surface"));
                     }
                     else sp.Age += dt * phys;
                     // A spout whose window is gone or retiring is given a new home each frame;
@@ -356,7 +356,7 @@ namespace LanriTo
                     // A retiring window is never due, so it neither steps nor gets lit.
                     if (w.Retire >= 0f) w.Due = false;
                     // the two-clocks option: a window is not due until it
-                    // owes a whole step's worth of time (p147b)
+                    // owes a whole step's worth of time
                     if (Tune.MoveOnStep > 0.5f && S.Step && S.StepRate > 0f
                         && w.Owed < 0.92f / S.StepRate) w.Due = false;
                     // A fine ground window on the current world that has no ground yet scans for
@@ -425,7 +425,7 @@ namespace LanriTo
                             Chase = new Window(Kernels, Site, o, 1f);
                             Setup(Chase); Chase.TakeFrom(Site);
                             // the follower shares the site's outer levels when
-                            // both chains are alike, else it gets its own (p151h)
+                            // both chains are alike, else it gets its own
                             Window ch;
                             // Reusing the site's outer chain needs ShareOuters and Outer on, equal
                             // positive level counts, a site chain of that length, and an existing
@@ -440,7 +440,7 @@ namespace LanriTo
                         else
                         {
                             // MoveOnStep: the site moves only when it is due
-                            // for a step (p149h)
+                            // for a step
                             if (Tune.MoveOnStep < 0.5f || Site.Due)
                                 Site.Follow(cluster, false);
                             // and the due windows around the site follow too
@@ -457,14 +457,14 @@ namespace LanriTo
                         {
                             // the outer levels are parted between the site and
                             // the follower, looking ahead by the craft's
-                            // surface speed (ShareLead, p150a)
+                            // surface speed (ShareLead)
                             PartOuters(cluster, cluster + ves.srf_velocity * Tune.ShareLead);
                         }
                         if (Tune.MoveOnStep < 0.5f || Chase.Due)
                             Chase.Follow(cluster, true);
                         foreach (Window w in Windows)
                             // the due windows around the follower follow it,
-                            // unless they are shared with the site (p151h)
+                            // unless they are shared with the site
                             if (w.Due && Around(w, Chase) && !Shared(w)) w.Follow(cluster, true);
                         if (S.TrailWindows > 0) KeepTrail();
                         // landed counts the seconds the follower is a ground window while the
@@ -517,7 +517,7 @@ namespace LanriTo
                         if (Windows.Contains(kv.Key) && Windows.Contains(kv.Value))
                             kv.Key.Sim.Outer = kv.Value.Sim;
 
-                // p151j read-side trail: the coarsest level of the site, if it
+                // read-side trail: the coarsest level of the site, if it
                 // reads no outer yet, reads the finest trail keeper that holds
                 // the point just above its middle
                 if (Tune.ReadOuter > 0.5f && Tune.TrailAbove > 0.5f && Site != null && keepers.Count > 0)
@@ -543,8 +543,8 @@ namespace LanriTo
                     }
                 }
 
-                // what the nine-card veer keeps for the site's side
-                // (p154b): the PadMix chain below, not the follower link
+                // what the nine-card veer keeps for the site's side:
+                // the PadMix chain below, not the follower link
                 padChain.Clear();
                 if (Tune.PadMix > 0.5f && Site != null)
                 {
@@ -560,7 +560,7 @@ namespace LanriTo
                     // a window that the awake follower overlaps has it as
                     // the one over it
                     w.Over = Chase != null && w != Chase && !Chase.Asleep && w.Overlaps(Chase) ? Chase : null;
-                    // the nine-card veer (p154b): kept for the site's side only
+                    // the nine-card veer: kept for the site's side only
                     w.PadMix = padChain.Contains(w);
                     // srcWatch gathers the source time of all windows this frame. It is only reset
                     // after the loop, at the smoothing below.
@@ -569,7 +569,7 @@ namespace LanriTo
                     if (Tune.FirePush > 0f && Puffs.Count > 0) PushFires(w);
                     srcWatch.Stop();
                     // the walls: the site's and the follower's their own,
-                    // the outer levels' and the rest theirs (p146)
+                    // the outer levels' and the rest theirs
                     w.Sim.Confine = w == Site || w == Chase ? Tune.ConfineFine : IsOuter(w) ? Tune.Confine : Tune.ConfineOther;
                     w.Sim.ConfCap = Tune.ConfineCap;
                     if (w != Site && w != Chase) w.Sim.SgsGain *= Tune.SgsCoarse;
@@ -590,7 +590,7 @@ namespace LanriTo
                     if (S.Sleep)
                     {
                         // a window of the follower's size that the awake
-                        // follower overlaps does not sleep (p145b)
+                        // follower overlaps does not sleep
                         bool cover = Chase != null && w != Chase && !Chase.Asleep
                                      && w.Sim.H == Chase.Sim.H && w.Overlaps(Chase);
                         // nor does a window that an awake window reads as
@@ -641,7 +641,7 @@ namespace LanriTo
                 tickSrcMs = srcWatch.Elapsed.TotalMilliseconds;
                 srcWatch.Reset();
                 // the emitter splats of the steps taken this frame
-                // (p147k: the burn's share of the jets frame's time)
+                // (the burn's share of the jets frame's time)
                 JetMs = Mathf.Lerp(JetMs, (float)((FluidSim.JetTicks - jetTicksMark) * 1000.0 / Stopwatch.Frequency), 0.05f);
                 jetTicksMark = FluidSim.JetTicks;
                 TickMark("stepped");
@@ -681,7 +681,7 @@ namespace LanriTo
                             for (int kj = 0; kj < ki; kj++)
                                 if (k.TakeFrom(keepers[kj])) k.Quiet = Mathf.Min(k.Quiet, keepers[kj].Quiet);
                             // each keeper also takes in the follower's coarsest
-                            // level where that is of its own size (p153d)
+                            // level where that is of its own size
                             if (cs != null && cs != Chase && cs.Sim.H == k.Sim.H && k.TakeFrom(cs)) k.Quiet = 0f;
                         }
                     }
@@ -767,13 +767,13 @@ namespace LanriTo
                             if (Windows.Contains(kv.Key) && Windows.Contains(kv.Value))
                             {
                                 kv.Key.Light.Beyond = kv.Value.Light;
-                                kv.Key.Light.BeyondLo = kv.Value.Sim.Origin - kv.Key.Sim.Origin;  // read in place (p145j)
-                                    // p154e: the light carried down the chain, its
+                                kv.Key.Light.BeyondLo = kv.Value.Sim.Origin - kv.Key.Sim.Origin;  // read in place
+                                    // the light carried down the chain, its
                                     // share ramped on the window's size against the
                                     // chain's coarsest (Tune.LightCarry)
                                     if (Tune.LightCarry > 0)
                                     {
-                                        // the chain down to its coarsest (p155b)
+                                        // the chain down to its coarsest
                                         Window root = kv.Value;
                                         // Walks at most six outer links past the parent to find
                                         // the chain's coarsest window.
@@ -786,12 +786,12 @@ namespace LanriTo
                                         kv.Key.Light.CarryShare = Mathf.Clamp01(Tune.LightCarry * (1f - rr * rr));
                                     }
                             }
-                    // each lit child joins its sun with its outer's (p151j)
+                    // each lit child joins its sun with its outer's
                     if (S.JoinSun)
                     {
                         links.Clear();
                         foreach (var kv in outer) links.Add(kv);
-                        // the coarser children first (p154b)
+                        // the coarser children first
                         links.Sort((x, y) => y.Key.Sim.H.CompareTo(x.Key.Sim.H));
                         foreach (var kv in links)
                             if (kv.Key.Lit)

@@ -210,7 +210,7 @@ namespace LanriTo
                 if (parts.Throw())
                     return parts;
                 parts.Release();
-                Debug.Log("[LanriTo] a blast at sea's drops: nothing thrown (" + s.Tnt.ToString("F0") + " kg TNT " + s.Depth.ToString("F1") + " m down, p173)");
+                Debug.Log("[LanriTo] a blast at sea's drops: nothing thrown (" + s.Tnt.ToString("F0") + " kg TNT " + s.Depth.ToString("F1") + " m down)");
             }
             catch (Exception e)
             {
@@ -380,8 +380,7 @@ namespace LanriTo
                 + " parcels, " + ventParcels + " the vent's, its jets' chance from " + seed.ToString("F1")
                 + (testSeed > 0f ? " (TestSeed)" : "")
                 + (Tune.SeaPartsShield > 0.5f ? ", its spray shielding its own drops" : "")
-                + (Tune.SeaPartsBirth > 0.5f ? ", each thrown as the bubble's wall reaches it" : "")
-                + " (p173e)";
+                + (Tune.SeaPartsBirth > 0.5f ? ", each thrown as the bubble's wall reaches it" : "");
             return true;
         }
 

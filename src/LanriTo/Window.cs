@@ -1040,7 +1040,7 @@ public sealed class Window {
    + longest.ToString("F0") + " m long, " + (2f * JetRoot(size)).ToString("F1") + " m wide at the root and widening "
    + (2f * Tune.EarthJetFlare).ToString("F2") + " m a metre, in cells of "
    + Sim.H.ToString("F1") + " m, " + (b.Dirt * share).ToString("F1") + " kg of its "
-   + b.Dirt.ToString("F1") + " kg of dust in them (p136)");
+   + b.Dirt.ToString("F1") + " kg of dust in them");
  }
 
  /// <summary>
