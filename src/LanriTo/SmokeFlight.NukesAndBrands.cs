@@ -35,9 +35,9 @@ namespace LanriTo
                 if (kPa * 1000.0 < Tune.NukeAir * 101325.0) return false;       // too thin an air for a cloud
                 // Bursts that are older than NukeLife but still listed, because their windows are
                 // still retiring, do not block a new one.
-                foreach (global::LanriTo.NukeBurst o in Nukes)
+                foreach (NukeBurst o in Nukes)
                     if (o.Age < Tune.NukeLife) return false;                    // one cloud at a time
-                global::LanriTo.NukeBurst n = new global::LanriTo.NukeBurst {
+                NukeBurst n = new NukeBurst {
                     Body = body, Lat = body.GetLatitude(world, false), Lon = body.GetLongitude(world, false), Alt = alt,
                     Kt = kt, Rmax = rmax, Tlum = tlum, Height = height, Couple = couple, Dirt = dirt,
                     GroundKnown = groundKnown, Water = water, TopModel = topModel, SkirtReach = skirtReach };
@@ -103,7 +103,7 @@ namespace LanriTo
         /// from TickNukes, inside a try, and the burst counts as made only if at least one window
         /// reached n.Chain.
         /// </summary>
-        private void AssignNuke(global::LanriTo.NukeBurst n)
+        private void AssignNuke(NukeBurst n)
         {
             // layerNx scales the cell for vertical resolution: 64 layers give 1, and 32 give 2. Ny
             // is floored at 8.
@@ -196,7 +196,7 @@ namespace LanriTo
         {
             for (int i = Nukes.Count - 1; i >= 0; i--)
             {
-                global::LanriTo.NukeBurst n = Nukes[i];
+                NukeBurst n = Nukes[i];
                 if (!n.Made)
                 {
                     n.Made = true;
@@ -285,7 +285,7 @@ namespace LanriTo
                         }
                     }
                     // Logs once each time the age crosses a multiple of 5 s.
-                    if (global::VolumetricExplosions.Lab.Chatty && Mathf.FloorToInt(n.Age / 5f) != Mathf.FloorToInt((n.Age - dt) / 5f))
+                    if (VolumetricExplosions.Lab.Chatty && Mathf.FloorToInt(n.Age / 5f) != Mathf.FloorToInt((n.Age - dt) / 5f))
                         Debug.Log("[LanriTo] " + NukeNote(n));
                 }
             }
@@ -296,7 +296,7 @@ namespace LanriTo
         /// smoke stays clear of its top and sides sets n.Cloud, n.Half and SeenBy. If every window
         /// is retiring or empty, nothing changes.
         /// </summary>
-        private void MeasureNuke(global::LanriTo.NukeBurst n)
+        private void MeasureNuke(NukeBurst n)
         {
             for (int i = 0; i < n.Chain.Count; i++)
             {
@@ -338,7 +338,7 @@ namespace LanriTo
         /// </summary>
         private void FollowNukes()
         {
-            foreach (global::LanriTo.NukeBurst n in Nukes)
+            foreach (NukeBurst n in Nukes)
             {
                 if (!n.Made || !n.Seen || n.Age > Tune.NukeLife) continue;
                 foreach (Window w in n.Chain)
@@ -357,7 +357,7 @@ namespace LanriTo
         /// Builds the one-line status used by TickNukes' logs: measured top, half-width and middle,
         /// then each window's cell, base height and roles.
         /// </summary>
-        private string NukeNote(global::LanriTo.NukeBurst n)
+        private string NukeNote(NukeBurst n)
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             sb.Append("nuclear cloud of ").Append(n.Kt.ToString("0.###")).Append(" kt at ").Append(n.Age.ToString("F1")).Append(" s: ");
@@ -402,7 +402,7 @@ namespace LanriTo
                 // Only puffs slower than 1 m/s puff: their tail is scaled by 1 +
                 // 0.25·FirePuffing·PuffPhase.
                 float puffing = speed < 1f ? 1f + 0.25f * Mathf.Clamp01(Tune.FirePuffing) * PuffPhase(p) : 1f;
-                glows.Add(new global::LanriTo.Glow {
+                glows.Add(new Glow {
                     World = p.World + (Vector3d)(tailDir * (0.5f * rr + 0.3f * mc)),
                     R = mc, Tail = tailDir * (k * puffing), Speed = 3f + 0.5f * speed,
                     T = white ? 2700f : 1600f, Opacity = 0.8f * Mathf.Sqrt(Mathf.Clamp01(p.Fire)),
@@ -421,7 +421,7 @@ namespace LanriTo
             glowRank.Clear();
             for (int i = 0; i < glows.Count; i++)
             {
-                global::LanriTo.Glow g = glows[i];
+                Glow g = glows[i];
                 Vector3 c = (Vector3)(g.World - eye) + 0.5f * g.Tail;   // the middle of the tail
                 // Each glow is bounded by a sphere around its tail's middle, with radius half the
                 // tail plus R.
@@ -450,7 +450,7 @@ namespace LanriTo
 
         // A blast throws burning fragments, more and faster the heavier it is: upward off the ground,
         // any way in the air.
-        private void Throw(global::LanriTo.Blast b)
+        private void Throw(Blast b)
         {
             // Nothing is thrown when fragments are off, the blast already has fragments, or Bang
             // is over 0.5. So at most one throw per blast while its list is non-empty.
@@ -476,7 +476,7 @@ namespace LanriTo
                 if (b.Owner != null && !b.Owner.Sim.Ground) th = Mathf.Asin(2f * UnityEngine.Random.value - 1f);    // any way in the air
                 Vector3 dir = new Vector3(Mathf.Cos(th) * Mathf.Cos(ph), Mathf.Sin(th), Mathf.Cos(th) * Mathf.Sin(ph));
                 float e = UnityEngine.Random.value;
-                global::LanriTo.Brand br = new global::LanriTo.Brand { Solid = b.Solid };
+                Brand br = new Brand { Solid = b.Solid };
                 br.Pos = dir * 0.8f * r + new Vector3(0f, 0.3f * r, 0f);
                 // Each fragment gets 40–100% of speed along its direction, plus the blast's drift.
                 br.Vel = drift + dir * speed * (0.4f + 0.6f * UnityEngine.Random.value);
@@ -505,7 +505,7 @@ namespace LanriTo
         /// by raycast, removes them in the sea or when done, and places each one's piece, making at
         /// most three pieces a frame across all blasts.
         /// </summary>
-        private void FlyBrands(global::LanriTo.Blast b, float dt)
+        private void FlyBrands(Blast b, float dt)
         {
             if (b.Brands.Count == 0) return;
             Vector3d ax, ay, az;
@@ -521,7 +521,7 @@ namespace LanriTo
                 // Only blasts on the same body within 1000 m can lend shells. The nearest with any
                 // wins, and the log comes once per blast through Borrowed.
                 double best = 1000.0;
-                foreach (global::LanriTo.Blast o2 in Blasts)
+                foreach (Blast o2 in Blasts)
                     if (o2 != b && o2.Body == b.Body && o2.Shells.Count > 0)
                     {
                         double d = (o2.World - b.World).magnitude;
@@ -548,7 +548,7 @@ namespace LanriTo
 
             for (int i = b.Brands.Count - 1; i >= 0; i--)
             {
-                global::LanriTo.Brand br = b.Brands[i];
+                Brand br = b.Brands[i];
                 br.Age += dt;
                 // A fragment goes once Until is reached, or once it has fallen 600 m below the
                 // blast origin along ay.
@@ -604,7 +604,7 @@ namespace LanriTo
 
         // A fragment that lands with fuel left burns on on the ground at a lower rate, for at most
         // five minutes more.
-        private static void GroundFire(global::LanriTo.Brand br)
+        private static void GroundFire(Brand br)
         {
             // Needs more than 0.2 s of burn left and some fuel. Otherwise Life and Fuel stay as
             // they were.
@@ -624,7 +624,7 @@ namespace LanriTo
         }
 
         // How long a fragment lasts: its burn, and with a piece a while longer, shorter once it has landed
-        private static float Until(global::LanriTo.Brand br)
+        private static float Until(Brand br)
         {
             if (br.Shard == null) return br.Life;
             // A fragment with a piece lasts 60 s past its burn in flight. Once landed, it lasts 20
@@ -632,7 +632,7 @@ namespace LanriTo
             return br.Landed ? Mathf.Max(br.Life, br.Down) + 20f : br.Life + 60f;
         }
 
-        private static void PlaceShard(global::LanriTo.Brand br, Vector3d o, Vector3d e, Vector3d up, Vector3d n, Quaternion axes)
+        private static void PlaceShard(Brand br, Vector3d o, Vector3d e, Vector3d up, Vector3d n, Quaternion axes)
         {
             if (br.Shard == null) return;
             // The glow band is 0.35–1 while burning. After that it decays from 0.35 with an 8 s
@@ -645,7 +645,7 @@ namespace LanriTo
             catch (Exception) { DropShard(br); br.NoShard = true; }
         }
 
-        private static void DropShard(global::LanriTo.Brand br)
+        private static void DropShard(Brand br)
         {
             // Removal errors are swallowed. The reference is cleared, so later calls do nothing.
             if (br.Shard == null) return;
@@ -653,10 +653,10 @@ namespace LanriTo
             br.Shard = null;
         }
 
-        private static void DropShards(global::LanriTo.Blast b)
+        private static void DropShards(Blast b)
         {
             // Only the pieces go here; the fragments stay in b.Brands.
-            foreach (global::LanriTo.Brand br in b.Brands) DropShard(br);
+            foreach (Brand br in b.Brands) DropShard(br);
         }
 
     }
