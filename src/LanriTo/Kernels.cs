@@ -33,25 +33,25 @@ namespace LanriTo
 		/// <summary>
 		/// Keyed by the full shader name, which Has and Get build as "LanriTo/" + kernel.
 		/// </summary>
-		private readonly System.Collections.Generic.Dictionary<string, UnityEngine.Shader> shaders = new System.Collections.Generic.Dictionary<string, UnityEngine.Shader>();
+		private readonly Dictionary<string, Shader> shaders = new Dictionary<string, Shader>();
 		public int Count { get { return shaders.Count; } }
 		/// <summary>
 		/// Keyed by the short kernel name, without the prefix.
 		/// </summary>
-		private readonly System.Collections.Generic.Dictionary<string, System.Collections.Generic.Stack<Kernel>> spareKernels = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.Stack<Kernel>>();
+		private readonly Dictionary<string, Stack<Kernel>> spareKernels = new Dictionary<string, Stack<Kernel>>();
 		/// <summary>
 		/// One hidden, untouched material per kernel name; its properties are copied over a reused
 		/// kernel's material.
 		/// </summary>
-		private readonly System.Collections.Generic.Dictionary<string, UnityEngine.Material> asMade = new System.Collections.Generic.Dictionary<string, UnityEngine.Material>();
+		private readonly Dictionary<string, Material> asMade = new Dictionary<string, Material>();
 		public Kernels(string bundlePath)
 		{
-			UnityEngine.AssetBundle bundle = UnityEngine.AssetBundle.LoadFromFile(bundlePath);
+			AssetBundle bundle = AssetBundle.LoadFromFile(bundlePath);
 			if (bundle == null)
 			{
-				throw new System.Exception("the kernel bundle could not be loaded: " + bundlePath);
+				throw new Exception("the kernel bundle could not be loaded: " + bundlePath);
 			}
-			foreach (UnityEngine.Shader shader in bundle.LoadAllAssets<UnityEngine.Shader>())
+			foreach (Shader shader in bundle.LoadAllAssets<Shader>())
 			{
 				this.shaders[shader.name] = shader;
 			}
@@ -61,7 +61,7 @@ namespace LanriTo
 		}
 		public bool Has(string kernel)
 		{
-			UnityEngine.Shader found;
+			Shader found;
 			return this.shaders.TryGetValue("LanriTo/" + kernel, out found) && found != null && found.isSupported;
 		}
 		// run every kernel once, on scratch textures that are thrown away
@@ -74,8 +74,8 @@ namespace LanriTo
 			}
 			// The flag is set before any work, so a failure partway through is not retried.
 			this.warmed = true;
-			UnityEngine.RenderTexture scratch = UnityEngine.RenderTexture.GetTemporary(8, 8, 0, UnityEngine.RenderTextureFormat.ARGBHalf);
-			foreach (UnityEngine.Shader shader in this.shaders.Values)
+			RenderTexture scratch = RenderTexture.GetTemporary(8, 8, 0, RenderTextureFormat.ARGBHalf);
+			foreach (Shader shader in this.shaders.Values)
 			{
 				if (shader == null || !shader.isSupported)
 				{
@@ -88,22 +88,22 @@ namespace LanriTo
 				}
 				// Each supported shader draws one 3-vertex triangle into an 8x8 half-float scratch
 				// target, through a material destroyed straight after.
-				UnityEngine.Material m = new UnityEngine.Material(shader);
-				UnityEngine.Graphics.SetRenderTarget(scratch);
+				Material m = new Material(shader);
+				Graphics.SetRenderTarget(scratch);
 				m.SetPass(0);
-				UnityEngine.Graphics.DrawProceduralNow(UnityEngine.MeshTopology.Triangles, 3, 1);
+				Graphics.DrawProceduralNow(MeshTopology.Triangles, 3, 1);
 				UnityEngine.Object.Destroy(m);
 			}
 			// Puts the render target back to the default before the scratch texture is released.
-			UnityEngine.Graphics.SetRenderTarget(null);
-			UnityEngine.RenderTexture.ReleaseTemporary(scratch);
+			Graphics.SetRenderTarget(null);
+			RenderTexture.ReleaseTemporary(scratch);
 		}
 		// a pass: a kernel in the bundle, with its own resources
 		public Kernel Get(string kernel)
 		{
-			System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
+			Stopwatch watch = Stopwatch.StartNew();
 			Kernel kept = null;
-			System.Collections.Generic.Stack<Kernel> shelf;
+			Stack<Kernel> shelf;
 			if (this.spareKernels.TryGetValue(kernel, out shelf))
 			{
 				// Entries that are null or have lost their material are popped and dropped until a
@@ -116,13 +116,13 @@ namespace LanriTo
 						continue;
 					}
 					// its settings are back at the maker's
-					UnityEngine.Material fresh;
+					Material fresh;
 					// The pristine material is made lazily, from the shader of the first kernel
 					// reused under that name.
 					if (!this.asMade.TryGetValue(kernel, out fresh) || fresh == null)
 					{
-						fresh = new UnityEngine.Material(k.Mat.shader);
-						fresh.hideFlags = UnityEngine.HideFlags.HideAndDontSave;
+						fresh = new Material(k.Mat.shader);
+						fresh.hideFlags = HideFlags.HideAndDontSave;
 						this.asMade[kernel] = fresh;
 					}
 					k.Mat.CopyPropertiesFromMaterial(fresh);
@@ -133,39 +133,39 @@ namespace LanriTo
 			}
 			if (kept == null)
 			{
-				UnityEngine.Shader shader;
+				Shader shader;
 				if (!this.shaders.TryGetValue("LanriTo/" + kernel, out shader))
 				{
-					throw new System.Exception("no kernel called " + kernel);
+					throw new Exception("no kernel called " + kernel);
 				}
 				if (!shader.isSupported)
 				{
-					throw new System.Exception("this graphics system cannot run the kernel " + kernel);
+					throw new Exception("this graphics system cannot run the kernel " + kernel);
 				}
 				kept = new Kernel(kernel, shader);
 				GetNew++;
 				// a release kernel says what the release froze
-				if (kernel.EndsWith("_release", System.StringComparison.Ordinal))
+				if (kernel.EndsWith("_release", StringComparison.Ordinal))
 				{
 					kept.Fixed = ReleaseValues.Ids();
-					if (kernel.StartsWith("view", System.StringComparison.Ordinal))
+					if (kernel.StartsWith("view", StringComparison.Ordinal))
 					{
 						// For "view_nwin<n>_..." the digits between index 9 and the next
 						// underscore give the window count, e.g. "view_nwin4_release" gives 4;
 						// other view kernels keep 7.
 						int n = 7;
-						if (kernel.StartsWith("view_nwin", System.StringComparison.Ordinal))
+						if (kernel.StartsWith("view_nwin", StringComparison.Ordinal))
 						{
 							int.TryParse(kernel.Substring(9, kernel.IndexOf('_', 9) - 9), out n);
 						}
 						// The edits below go into a copy, not the dictionary Ids returned.
-						kept.Fixed = new System.Collections.Generic.Dictionary<int, UnityEngine.Vector4>(kept.Fixed);
-						kept.Fixed[UnityEngine.Shader.PropertyToID("uNumWin")] = kept.Fixed[UnityEngine.Shader.PropertyToID("uNumWin_f")] = new UnityEngine.Vector4(n, 0f, 0f, 0f);
+						kept.Fixed = new Dictionary<int, Vector4>(kept.Fixed);
+						kept.Fixed[Shader.PropertyToID("uNumWin")] = kept.Fixed[Shader.PropertyToID("uNumWin_f")] = new Vector4(n, 0f, 0f, 0f);
 						if (kernel == "view_nof_release")
 						{
 							ReleaseValues.AddNearOverFar(kept.Fixed);
 						}
-						if (kernel.EndsWith("_alone_release", System.StringComparison.Ordinal))
+						if (kernel.EndsWith("_alone_release", StringComparison.Ordinal))
 						{
 							ReleaseValues.AddNearAlone(kept.Fixed);
 						}
@@ -176,7 +176,7 @@ namespace LanriTo
 			GetMs += watch.Elapsed.TotalMilliseconds;
 			return kept;
 		}
-		public void Give(System.Collections.Generic.List<Kernel> them)
+		public void Give(List<Kernel> them)
 		{
 			if (them == null)
 			{
@@ -188,10 +188,10 @@ namespace LanriTo
 				{
 					continue;
 				}
-				System.Collections.Generic.Stack<Kernel> shelf;
+				Stack<Kernel> shelf;
 				if (!this.spareKernels.TryGetValue(k.Name, out shelf))
 				{
-					this.spareKernels[k.Name] = shelf = new System.Collections.Generic.Stack<Kernel>();
+					this.spareKernels[k.Name] = shelf = new Stack<Kernel>();
 				}
 				// At most 24 kernels are shelved per name; any beyond that have their material
 				// destroyed.
@@ -217,7 +217,7 @@ namespace LanriTo
 				a.Mip = new Atlas[Mips - 1];
 				for (int i = 1; i < Mips; i++)
 				{
-					a.Mip[i - 1] = new Atlas(UnityEngine.Mathf.Max(1, a.X >> i), UnityEngine.Mathf.Max(1, a.Y >> i), UnityEngine.Mathf.Max(1, a.Z >> i), a.Format, a.Filter, a.Wrap, 0);
+					a.Mip[i - 1] = new Atlas(Mathf.Max(1, a.X >> i), Mathf.Max(1, a.Y >> i), Mathf.Max(1, a.Z >> i), a.Format, a.Filter, a.Wrap, 0);
 				}
 			}
 			Atlas used = a;

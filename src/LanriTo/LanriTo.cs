@@ -13,7 +13,7 @@ namespace LanriTo
 {
 	public sealed class Brand
 	{
-		public UnityEngine.Vector3 Pos, Vel;
+		public Vector3 Pos, Vel;
 		/// <summary>
 		/// Defaults: Life is 10 and Fuel is 0.5, with Age counting up from 0.
 		/// </summary>
@@ -21,13 +21,13 @@ namespace LanriTo
 		public bool Solid, Landed;
 		public IShard Shard;
 		public bool NoShard;
-		public UnityEngine.Vector3 Spin;
+		public Vector3 Spin;
 		public float Down;
 		public float Seed;
-		public UnityEngine.Quaternion Turn = UnityEngine.Quaternion.identity;
+		public Quaternion Turn = Quaternion.identity;
 		public float Reach = 0.5f;
 		// ramps up over the first 0.2 seconds and back down towards the end of its life
-		public float Out { get { return UnityEngine.Mathf.Clamp01(this.Age / 0.2f) * UnityEngine.Mathf.Clamp01(2.5f * (1f - this.Age / this.Life)); } }
+		public float Out { get { return Mathf.Clamp01(this.Age / 0.2f) * Mathf.Clamp01(2.5f * (1f - this.Age / this.Life)); } }
 		/// <summary>
 		/// Solid debris burns at 3.8e6 per unit of fuel and the rest at 2.8e7, e.g. Fuel 0.5 at
 		/// full Out, not solid, gives 1.4e7.
@@ -37,7 +37,7 @@ namespace LanriTo
 		/// Cube root of power over 4.2e6, with power floored at 2e5. For example, 1.4e7 gives about
 		/// 1.49, and any power of 2e5 or less gives about 0.36.
 		/// </summary>
-		public float Radius { get { return UnityEngine.Mathf.Pow(UnityEngine.Mathf.Max(this.Power, 2e5f) / 4200000f, 0.33333334f); } }
+		public float Radius { get { return Mathf.Pow(Mathf.Max(this.Power, 2e5f) / 4200000f, 0.33333334f); } }
 	}
 
 	// knobs
@@ -198,7 +198,7 @@ namespace LanriTo
 			// An unknown quality is logged and leaves the host's preset in place.
 			if (quality != null && !s.Preset(quality))
 			{
-				UnityEngine.Debug.Log("[LanriTo] quality = " + quality + " is not one of lowest, low, medium, high");
+				Debug.Log("[LanriTo] quality = " + quality + " is not one of lowest, low, medium, high");
 			}
 			// True whenever the key is present, even when its value was not a known tier.
 			s.QualitySaid = quality != null;

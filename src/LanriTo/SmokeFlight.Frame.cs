@@ -140,7 +140,7 @@ namespace LanriTo
                             // a grid change means fresh windows: without this
                             // the dimensions and flags would go on as they were
                             for (int v = Windows.Count - 1; v >= 0; v--) Drop(Windows[v]);
-                        UnityEngine.Debug.Log("[LanriTo] settings read again" + (grid ? ", windows started afresh" : ""));
+                        Debug.Log("[LanriTo] settings read again" + (grid ? ", windows started afresh" : ""));
                         // Only on the frame of a reload that leaves Enabled off does the frame
                         // stop here; later frames do not check Enabled at this point.
                         if (!S.Enabled) return;
@@ -279,7 +279,7 @@ namespace LanriTo
                         // blast is still bursting there or no window is home to
                         // it; after a second and a half of waiting it is dropped.
                         if (Bursting(sp.Body, sw, sp.Reach) || Home(sp.Body, sw) == null)
-                        { sp.Waited += dt * phys; if (sp.Waited > 1.5f) { DropSpout(i); UnityEngine.Debug.Log("[LanriTo] a blast at sea's splash lost: no window took it in " + sp.Waited.ToString("F1") + " s"); } continue; }
+                        { sp.Waited += dt * phys; if (sp.Waited > 1.5f) { DropSpout(i); Debug.Log("[LanriTo] a blast at sea's splash lost: no window took it in " + sp.Waited.ToString("F1") + " s"); } continue; }
                         // Once neither bursting nor homeless, it is laid. Its drops are made only
                         // if SeaParts is on and it has none yet.
                         sp.Age = 0f;
@@ -507,7 +507,7 @@ namespace LanriTo
                 profiling = ProfileOnce && Windows.Count > 0;
                 // Atlas.Sync and the clock restart give the profile a clean start point, using the
                 // first window's velocity texture.
-                if (profiling) { prof = new System.Text.StringBuilder(); Atlas.Sync(Windows[0].Sim.Vel.Tex); profClock.Reset(); profClock.Start(); }
+                if (profiling) { prof = new StringBuilder(); Atlas.Sync(Windows[0].Sim.Vel.Tex); profClock.Reset(); profClock.Start(); }
 
                 // the field's inner frame in every window that has
                 // one: each level reads the window it blends into, so

@@ -37,7 +37,7 @@ namespace LanriTo
                 double lat0 = body.GetLatitude(p, false), lon0 = body.GetLongitude(p, false);
                 // Height is taken over terrain clamped at 0, so over water it counts from sea
                 // level; fires more than ArmoryFireUp + 2 m up get no window.
-                if (body.GetAltitude(p) - System.Math.Max(body.TerrainAltitude(lat0, lon0, true), 0.0) > Tune.ArmoryFireUp + 2.0) return null;
+                if (body.GetAltitude(p) - Math.Max(body.TerrainAltitude(lat0, lon0, true), 0.0) > Tune.ArmoryFireUp + 2.0) return null;
                 Window spare = null;
                 int small = 0;
                 // Counts live small side windows (not Site, Chase, any outer, not full width, not
@@ -73,7 +73,7 @@ namespace LanriTo
                     // the first window with no outer link.
                     for (int lv = 0; lv < 4 && outer.TryGetValue(mark, out Window up); lv++, mark = up) up.FireOuter = true;
                 }
-                if (made != null) Debug.Log("[LanriTo] fire window made: " + made.Sim.Nx + " cells of " + made.Sim.H.ToString("0.#") + " m, for a fire " + (body.GetAltitude(p) - System.Math.Max(body.TerrainAltitude(lat0, lon0, true), 0.0)).ToString("F0") + " m over the land or the sea");
+                if (made != null) Debug.Log("[LanriTo] fire window made: " + made.Sim.Nx + " cells of " + made.Sim.H.ToString("0.#") + " m, for a fire " + (body.GetAltitude(p) - Math.Max(body.TerrainAltitude(lat0, lon0, true), 0.0)).ToString("F0") + " m over the land or the sea");
                 return made;
             } catch (Exception e) { Debug.LogError("[LanriTo] " + e); return null; }
         }
@@ -89,7 +89,7 @@ namespace LanriTo
             Vector3d vertical = (v.GetWorldPos3D() - v.mainBody.position).normalized;
             Vector3 from = v.CoM + (Vector3)vertical * 2f;
             if (Physics.Raycast(from, -(Vector3)vertical, out RaycastHit hit, 4000f, 1 << 15)) return hit.point;
-            return v.mainBody.GetWorldSurfacePosition(v.latitude, v.longitude, System.Math.Max(v.terrainAltitude, 0.0));
+            return v.mainBody.GetWorldSurfacePosition(v.latitude, v.longitude, Math.Max(v.terrainAltitude, 0.0));
         }
 
         // ---- windows: seeding and placement --------------------------------
@@ -382,14 +382,14 @@ namespace LanriTo
             // the horizontal part and only upward vertical speed.
             double v = Vector3d.Dot(b.Drift, up);
             Vector3d tangent = b.Drift - up * v; float tv = (float)tangent.magnitude;
-            float airspeed = Mathf.Sqrt(tv * tv + (float)(System.Math.Max(v, 0.0) * System.Math.Max(v, 0.0)));
+            float airspeed = Mathf.Sqrt(tv * tv + (float)(Math.Max(v, 0.0) * Math.Max(v, 0.0)));
             // Horizontal drift below 5 m/s moves nothing.
             if (tv < 5f) return Vector3d.zero;
-            double p = b.Body.GetPressure(System.Math.Max(b.Alt, 0.0));
+            double p = b.Body.GetPressure(Math.Max(b.Alt, 0.0));
             // Temperature is floored at 60 K and density at 1e-3, so the puff estimate sees
             // neither zero nor negative inputs.
-            double temp = System.Math.Max(b.Body.GetTemperature(System.Math.Max(b.Alt, 0.0)), 60.0);
-            float rho = (float)System.Math.Max(b.Body.GetDensity(p, temp), 1e-3);
+            double temp = Math.Max(b.Body.GetTemperature(Math.Max(b.Alt, 0.0)), 60.0);
+            float rho = (float)Math.Max(b.Body.GetDensity(p, temp), 1e-3);
             // The shift is half the puff's travel scaled to its horizontal share, capped so the
             // fireball stays inside. For a 128 m wide window and a 20 m fireball, the cap is 64 −
             // 12 = 52 m.
@@ -452,7 +452,7 @@ namespace LanriTo
                 lat = b.Body.GetLatitude(center, false); lon = b.Body.GetLongitude(center, false);
             }
             Vector3d gp = Physics.Raycast((Vector3)(center + up * 2.0), -(Vector3)up, out RaycastHit ghit, 4000f, 1 << 15)
-                ? (Vector3d)ghit.point : b.Body.GetWorldSurfacePosition(lat, lon, System.Math.Max(b.Body.TerrainAltitude(lat, lon, true), 0.0));
+                ? (Vector3d)ghit.point : b.Body.GetWorldSurfacePosition(lat, lon, Math.Max(b.Body.TerrainAltitude(lat, lon, true), 0.0));
             gp = OnSea(b.Body, gp, lat, lon);
             Window w = new Window(Kernels, b.Body, gp, onx, ony, onz, wide);
             float vfB = w.ToFrame(own).y;

@@ -157,7 +157,7 @@ public sealed partial class SmokeFlight : MonoBehaviour
     /// <summary>
     /// While Unity's capture frame rate is set, pinFrames is counted instead of Frames.
     /// </summary>
-    int Beat { get { return UnityEngine.Time.captureFramerate > 0 ? pinFrames : Frames; } }
+    int Beat { get { return Time.captureFramerate > 0 ? pinFrames : Frames; } }
 
     static string SettingsPath { get { return Path.Combine(Dir, "smoke.cfg"); } }
     public static string Dir { get { return Path.Combine(VolumetricExplosions.Settings.Folder, "PluginData"); } }
@@ -165,7 +165,7 @@ public sealed partial class SmokeFlight : MonoBehaviour
     /// <summary>
     /// True while the game has said what it runs its engine flames at within the last second.
     /// </summary>
-    static bool HostFlames { get { return UnityEngine.Time.time - HostFlamesAt < 1f; } }
+    static bool HostFlames { get { return Time.time - HostFlamesAt < 1f; } }
 
     void Awake()
     {
@@ -470,7 +470,7 @@ public sealed partial class SmokeFlight : MonoBehaviour
         // Casts from 2 m above p straight down for up to 4000 m on layer mask 32768. Without a
         // hit, it falls back to the terrain height, clamped at sea level.
         Vector3d tin = p + n * 2, tout = -n;
-        bool all = UnityEngine.Physics.Raycast((Vector3)tin, (Vector3)tout, out RaycastHit rh, 4000, 32768);
+        bool all = Physics.Raycast((Vector3)tin, (Vector3)tout, out RaycastHit rh, 4000, 32768);
         Vector3d pos = all ? (Vector3d)rh.point : body.GetWorldSurfacePosition(lat, lon, Math.Max(body.TerrainAltitude(lat, lon, true), 0));
         pos = OnSea(body, pos, lat, lon);
         // With Ny 96 and a 1 m cell, a spot more than 19.2 m from the ground below it gets no
@@ -612,7 +612,7 @@ public sealed partial class SmokeFlight : MonoBehaviour
         Vector3d n = (p - body.position).normalized;
         // Casts down from 2 m above p for reach metres on layer mask 32768, and counts a hit only
         // when no PQ component sits in the collider's parents.
-        return UnityEngine.Physics.Raycast((Vector3)(p + n * 2), -(Vector3)n, out RaycastHit hit, reach, 32768) &&
+        return Physics.Raycast((Vector3)(p + n * 2), -(Vector3)n, out RaycastHit hit, reach, 32768) &&
                hit.collider != null && hit.collider.GetComponentInParent<PQ>() == null;
     }
 

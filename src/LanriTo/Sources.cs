@@ -145,7 +145,7 @@ namespace LanriTo
 					var ps = padSystems.GetValue(pad) as ParticleSystem[];
 					if (ps != null) foreach (var p in ps) if (p != null) PadVents.Add(p.transform);
 				}
-			} catch (System.Exception e) { Debug.Log("[LanriTo] the pads' vents could not be looked up: " + e.Message); }
+			} catch (Exception e) { Debug.Log("[LanriTo] the pads' vents could not be looked up: " + e.Message); }
 		}
 
 		// hides (or puts back) the game's own smoke among the scene's FX --
@@ -205,7 +205,7 @@ namespace LanriTo
 					if (srfCloud != null) Hide(srfCloud.GetValue(s) as ParticleSystem, show);
 					if (srfDust != null) Hide(srfDust.GetValue(s) as ParticleSystem, show);
 				}
-			} catch (System.Exception e) { Debug.Log("[LanriTo] the game's ground smoke could not be looked up: " + e.Message); }
+			} catch (Exception e) { Debug.Log("[LanriTo] the game's ground smoke could not be looked up: " + e.Message); }
 		}
 		public static void Scene(bool simulated)
 		{
