@@ -522,24 +522,24 @@ namespace LanriTo
                 // the point just above its middle
                 if (Tune.ReadOuter > 0.5f && Tune.TrailAbove > 0.5f && Site != null && keepers.Count > 0)
                 {
-                    // The variable named fine holds the site's coarsest level.
-                    Window fine = Coarsest(Site);
-                    if (fine != null && !fine.Asleep && fine.Sim.Outer == null)
+                    // top holds the site's coarsest level.
+                    Window top = Coarsest(Site);
+                    if (top != null && !top.Asleep && top.Sim.Outer == null)
                     {
-                        Vector3 fo = fine.Sim.Origin, fs = fine.Size;
+                        Vector3 fo = top.Sim.Origin, fs = top.Size;
                         // cc is the point half a cell above the middle of that level's top face.
-                        Vector3 cc = new Vector3(fo.x + 0.5f*fs.x, fo.y + fs.y + 0.5f*fine.Sim.H, fo.z + 0.5f*fs.z);
+                        Vector3 cc = new Vector3(fo.x + 0.5f*fs.x, fo.y + fs.y + 0.5f*top.Sim.H, fo.z + 0.5f*fs.z);
                         Window res = null;
                         // Only awake, non-retiring, still-listed keepers in the same frame and at
                         // least as coarse qualify. Among those holding cc, the one with the
                         // smallest H wins.
                         foreach (Window k in keepers)
-                            if (k != fine && !k.Asleep && k.Retire < 0 && Windows.Contains(k)
-                                && k.SameFrame(fine) && k.Sim.H >= fine.Sim.H - 0.001f)
+                            if (k != top && !k.Asleep && k.Retire < 0 && Windows.Contains(k)
+                                && k.SameFrame(top) && k.Sim.H >= top.Sim.H - 0.001f)
                         { Vector3 o = k.Sim.Origin, sz = k.Size;
                           if (cc.x >= o.x && cc.y >= o.y && cc.z >= o.z && cc.x < o.x + sz.x && cc.y < o.y + sz.y && cc.z < o.z + sz.z)
                               if (res == null || k.Sim.H < res.Sim.H) res = k; }
-                        if (res != null) fine.Sim.Outer = res.Sim;
+                        if (res != null) top.Sim.Outer = res.Sim;
                     }
                 }
 
