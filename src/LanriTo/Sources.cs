@@ -165,30 +165,30 @@ namespace LanriTo
 							// Add returns true only the first time, so the detail below is logged
 							// once per pad.
 							if (padSeen.Add(pad.GetInstanceID())) {
-								var ckt = FlightGlobals.ActiveVessel;
+								var vessel = FlightGlobals.ActiveVessel;
 								var msg = new StringBuilder("[LanriTo] the game's launch pad smoke: " + pad.name + ", " + ps.Length + " vents");
-								if (ckt != null) {
-									Vector3d vworld = ckt.GetWorldPos3D();
+								if (vessel != null) {
+									Vector3d vworld = vessel.GetWorldPos3D();
 									// Frame at the active vessel: rup points away from the body's
-									// centre, red is perpendicular to it and to the body's axis,
+									// centre, east is perpendicular to it and to the body's axis,
 									// and rno completes the set. Each vent's offset and axes are
 									// logged as components along these.
-									Vector3d rup = (vworld - ckt.mainBody.position).normalized;
-									Vector3d red = Vector3d.Cross(ckt.mainBody.bodyTransform.up, rup).normalized;
-									Vector3d rno = Vector3d.Cross(rup, red).normalized;
+									Vector3d rup = (vworld - vessel.mainBody.position).normalized;
+									Vector3d east = Vector3d.Cross(vessel.mainBody.bodyTransform.up, rup).normalized;
+									Vector3d rno = Vector3d.Cross(rup, east).normalized;
 									foreach (var p in ps) if (p != null) {
 										var o = (Vector3d)p.transform.position - vworld;
 										var dir = (Vector3d)p.transform.forward;
 										var side = (Vector3d)p.transform.up;
 										var sh = p.shape; var mn = p.main;
 										msg.Append("; ").Append(p.name)
-											.Append(" at east ").Append(Vector3d.Dot(o, red).ToString("F1"))
+											.Append(" at east ").Append(Vector3d.Dot(o, east).ToString("F1"))
 											.Append(" up ").Append(Vector3d.Dot(o, rup).ToString("F1"))
 											.Append(" north ").Append(Vector3d.Dot(o, rno).ToString("F1"))
-											.Append(" m from the vessel, forward (").Append(Vector3d.Dot(dir, red).ToString("F2"))
+											.Append(" m from the vessel, forward (").Append(Vector3d.Dot(dir, east).ToString("F2"))
 											.Append(", ").Append(Vector3d.Dot(dir, rup).ToString("F2"))
 											.Append(", ").Append(Vector3d.Dot(dir, rno).ToString("F2"))
-											.Append("), up (").Append(Vector3d.Dot(side, red).ToString("F2"))
+											.Append("), up (").Append(Vector3d.Dot(side, east).ToString("F2"))
 											.Append(", ").Append(Vector3d.Dot(side, rup).ToString("F2"))
 											.Append(", ").Append(Vector3d.Dot(side, rno).ToString("F2"))
 											.Append("), shape ").Append(sh.shapeType).Append(" r ").Append(sh.radius.ToString("F1"))
