@@ -347,8 +347,7 @@ namespace LanriTo
             RenderTexture.active = a.Tex;
             t.ReadPixels(new Rect(0f, 0f, a.Width, a.Height), 0, 0, false);
             RenderTexture.active = was;
-            var d = t.GetRawTextureData<float>();
-            return d;
+            return t.GetRawTextureData<float>();
         }
 
         public void Release()

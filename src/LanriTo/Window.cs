@@ -1517,12 +1517,12 @@ public sealed class Window {
  /// exit and equal densities give spread 0.16 and 62.5 m.
  /// </summary>
  private static float JetReach(float D, float flyV, float exV, float dE, float rhoAmb, float rhoExit) {
-  double spread = 0.32 * Math.Sqrt((double)(rhoAmb / rhoExit)) / dE;
+  double spread = 0.32 * Math.Sqrt(rhoAmb / rhoExit) / dE;
   double total = flyV + exV;
   // A flight speed under 0.1% of the total falls back to the still-air form, keeping flyV out of
   // the denominator.
   if (flyV < 0.001 * total) return (float)(D / spread);
-  return (float)(2.0 * Math.Sqrt(total) * (Math.Pow((double)flyV * (double)D + exV, 1.5) - Math.Pow(total, 1.5)) / (3.0 * flyV * spread * exV) + 1.0 / spread);
+  return (float)(2.0 * Math.Sqrt(total) * (Math.Pow((double)flyV * D + exV, 1.5) - Math.Pow(total, 1.5)) / (3.0 * flyV * spread * exV) + 1.0 / spread);
  }
 
  /// <summary>
@@ -1639,9 +1639,9 @@ public sealed class Window {
   FluidSim.MadeRoom = Tune.MadeRoom > 0.5f;
   FluidSim.MacEdge = Tune.MacEdge > 0.5f;
   FluidSim.VCycles = Mathf.Max(1, Mathf.RoundToInt(Tune.VCycles));
-  FluidSim.Pieces = Math.Max(1, (int)Math.Round((double)Tune.TracePieces));
+  FluidSim.Pieces = Math.Max(1, (int)Math.Round(Tune.TracePieces));
   FluidSim.Mac = Tune.Mac > 0.5f;
-  FluidSim.SgsBlur = Math.Max(0, (int)Math.Round((double)Tune.SgsBlur));
+  FluidSim.SgsBlur = Math.Max(0, (int)Math.Round(Tune.SgsBlur));
   FluidSim.SgsCap = Tune.SgsCap;
   FluidSim.JoinFade = Tune.SgsJoinFade;
   Sim.Seg = Tune.OwnGas;
