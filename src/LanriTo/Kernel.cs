@@ -8,6 +8,7 @@
  * static and shared by all kernels.
  */
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -21,7 +22,7 @@ namespace LanriTo {
         public readonly string Name;
 
         // Values the uniforms are expected to hold; the first one set otherwise is recorded in SetAside and logged once.
-        public System.Collections.Generic.Dictionary<int, Vector4> Fixed;
+        public Dictionary<int, Vector4> Fixed;
         /// <summary>
         /// Once set, Held returns at once on every kernel, so only the first mismatch is logged
         /// until SetAside is set back to null.
@@ -40,7 +41,7 @@ namespace LanriTo {
         /// shares the records of draw 0.
         /// </summary>
         public static int WatchDraw;        // which draw of the current run a kernel's settings are recorded against
-        private System.Collections.Generic.Dictionary<long, Seen> seen;
+        private Dictionary<long, Seen> seen;
         /// <summary>
         /// watchFrom starts the 20-second reporting window and watchDraws counts the WatchDrawn
         /// calls within it.
@@ -82,10 +83,10 @@ namespace LanriTo {
             [FieldOffset(0)] public float F;
             [FieldOffset(0)] public int I;
         }
-        readonly System.Collections.Generic.Dictionary<string, TexIds> texIds = new System.Collections.Generic.Dictionary<string, TexIds>();
-        readonly System.Collections.Generic.Dictionary<string, int> ids = new System.Collections.Generic.Dictionary<string, int>();
-        readonly System.Collections.Generic.Dictionary<string, int> intIds = new System.Collections.Generic.Dictionary<string, int>();
-        readonly System.Collections.Generic.Dictionary<int, int> groups = new System.Collections.Generic.Dictionary<int, int>();
+        readonly Dictionary<string, TexIds> texIds = new Dictionary<string, TexIds>();
+        readonly Dictionary<string, int> ids = new Dictionary<string, int>();
+        readonly Dictionary<string, int> intIds = new Dictionary<string, int>();
+        readonly Dictionary<int, int> groups = new Dictionary<int, int>();
 
         public Kernel(string name, Shader shader) {
             Name = name;
@@ -274,7 +275,7 @@ namespace LanriTo {
             // The first record of a key keeps the first value as V and the time it was set. Later
             // calls only overwrite Now and mark the record pending, so WatchDrawn compares the
             // last value set against V.
-            if (seen == null) { seen = new System.Collections.Generic.Dictionary<long, Seen>(); watchFrom = Time.realtimeSinceStartup; watchDraws = 0; }
+            if (seen == null) { seen = new Dictionary<long, Seen>(); watchFrom = Time.realtimeSinceStartup; watchDraws = 0; }
             long key = ((long)id << 3) | (WatchDraw & 7);
             if (!seen.TryGetValue(key, out var s))
                 seen[key] = s = new Seen { Name = WatchDraw > 0 ? name + " (draw " + (WatchDraw + 1) + ")" : name, V = v, T = t, Since = Time.realtimeSinceStartup };
