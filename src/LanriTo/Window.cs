@@ -897,7 +897,7 @@ public sealed class Window {
  /// the root to tipSpeed at the tip (through Grad). It adds an optional soot emitter, and lays
  /// nothing once the water has landed or the pool has six entries.
  /// </summary>
- private int LayFountain(Spout s, int ne, Vector3 root, Vector3 w3, float high, float Tm, float g, float uCap, float thin, float water) {
+ private int LayFountain(Spout s, int ne, Vector3 root, Vector3 way, float high, float Tm, float g, float uCap, float thin, float water) {
   float age = s.Age;
   float cell = Sim.H;
   float rho = Sim.RhoAmb;
@@ -906,11 +906,11 @@ public sealed class Window {
   if (ne >= 6 || !(Tm > 0f) || age >= back) return ne;
   Vector3d axisX, axisY, axisZ;
   s.Axes(out axisX, out axisY, out axisZ);
-  Vector3 dir = DirToWin((Vector3)(axisX * w3.x + axisY * w3.y + axisZ * w3.z)).normalized;
+  Vector3 dir = DirToWin((Vector3)(axisX * way.x + axisY * way.y + axisZ * way.z)).normalized;
   // Age is floored at 0.05 s so that flown below can never be zero.
   float time = Mathf.Max(age, 0.05f);
   float phase = Mathf.Min(time / Tm, 2f);
-  float rise = Mathf.Max(w3.y, 0.5f);
+  float rise = Mathf.Max(way.y, 0.5f);
   float rootR = Mathf.Max(Tune.SeaColumnWidth * s.Reach, 0.8f * cell);
   float flare = Mathf.Clamp(Tune.SeaJetFlare, 0f, 0.45f);
   // Without drag the top follows high·(2p - p²), with p = t/Tm. p = 0.5 gives 0.75·high, the peak
