@@ -75,7 +75,7 @@ namespace LanriTo {
         /// 2^24, format under 2^12 and filter under 16. Z and the tile layout enter only through
         /// the texture's size.
         /// </summary>
-        long Kind { get { return ((long)Width << 40) | ((long)Height << 16) | ((long)(int)Format << 4) | (int)Filter; } }
+        long Kind { get { return ((long)Width << 40) | ((long)Height << 16) | ((long)Format << 4) | (int)Filter; } }
 
         /// <summary>
         /// Destroys every pooled texture and zeroes the counters; textures still held by atlases or
