@@ -289,16 +289,16 @@ namespace LanriTo {
             // only counted.
             if (seen == null) return;
             float now = Time.realtimeSinceStartup;
-            foreach (var kv in seen.Values) {
-                if (!kv.Pending) continue;
-                kv.Pending = false;
-                if (kv.Now.x != kv.V.x || kv.Now.y != kv.V.y || kv.Now.z != kv.V.z || kv.Now.w != kv.V.w || kv.NowT != kv.T) {
-                    if (now - kv.Since >= 3f && kv.Logged < 6) {
-                        kv.Logged++;
-                        Debug.Log("[LanriTo] value watch: " + Name + ": " + kv.Name + " held " + (now - kv.Since).ToString("F1") + " s, now " + Say(kv.Now, kv.NowT) + " (was " + Say(kv.V, kv.T) + ")");
+            foreach (var rec in seen.Values) {
+                if (!rec.Pending) continue;
+                rec.Pending = false;
+                if (rec.Now.x != rec.V.x || rec.Now.y != rec.V.y || rec.Now.z != rec.V.z || rec.Now.w != rec.V.w || rec.NowT != rec.T) {
+                    if (now - rec.Since >= 3f && rec.Logged < 6) {
+                        rec.Logged++;
+                        Debug.Log("[LanriTo] value watch: " + Name + ": " + rec.Name + " held " + (now - rec.Since).ToString("F1") + " s, now " + Say(rec.Now, rec.NowT) + " (was " + Say(rec.V, rec.T) + ")");
                     }
-                    kv.V = kv.Now; kv.T = kv.NowT; kv.Since = now;
-                    kv.Changes++;
+                    rec.V = rec.Now; rec.T = rec.NowT; rec.Since = now;
+                    rec.Changes++;
                 }
             }
             watchDraws++;
@@ -309,9 +309,9 @@ namespace LanriTo {
             // Every 20 s: the report names what moved and how many values held still.
             var sb = new System.Text.StringBuilder("[LanriTo] value watch, " + Name + ", the last " + (now - watchFrom).ToString("F0") + " s (" + watchDraws + " draws), changed: ");
             int quiet = 0;
-            foreach (var kv in seen.Values)
-                if (kv.Changes == 0) quiet++;
-                else { sb.Append(kv.Name).Append(' ').Append(kv.Changes).Append("; "); kv.Changes = 0; }
+            foreach (var rec in seen.Values)
+                if (rec.Changes == 0) quiet++;
+                else { sb.Append(rec.Name).Append(' ').Append(rec.Changes).Append("; "); rec.Changes = 0; }
             sb.Append(quiet).Append(" held still");
             Debug.Log(sb.ToString());
             watchFrom = now; watchDraws = 0;
@@ -329,11 +329,11 @@ namespace LanriTo {
             // by the display name.
             if (seen == null) return;
             int n = 0;
-            foreach (var kv in seen.Values) {
-                if (kv.Name.IndexOf(" (draw", StringComparison.Ordinal) >= 0) continue;
-                bool tex = kv.T != null;
-                if (tex && kv.V == Vector4.zero) continue;
-                Debug.Log("[LanriTo] value dump, " + Name + ": " + (tex ? kv.Name + "_dim_f" : kv.Name) + " " + (GroupOf != null ? GroupOf(kv.Name) : 0) + " " + Say(kv.V, null));
+            foreach (var rec in seen.Values) {
+                if (rec.Name.IndexOf(" (draw", StringComparison.Ordinal) >= 0) continue;
+                bool tex = rec.T != null;
+                if (tex && rec.V == Vector4.zero) continue;
+                Debug.Log("[LanriTo] value dump, " + Name + ": " + (tex ? rec.Name + "_dim_f" : rec.Name) + " " + (GroupOf != null ? GroupOf(rec.Name) : 0) + " " + Say(rec.V, null));
                 n++;
             }
             Debug.Log("[LanriTo] value dump, " + Name + ": " + n + " values in all (" + why + ")");
