@@ -283,15 +283,15 @@ namespace VolumetricExplosions
             SmokeFlight.HostWind = wind;
             SmokeFlight.HostWindSet = true;
             // The humidity where a weather mod gives it, -1 otherwise.
-            float damping = -1;
+            float humidity = -1;
             // Humidity is clamped to 0.05–0.99. It stays -1 when there is no source, body or
             // vessel, or when the source throws.
             if (Sources.Damp != null && body != null && vessel != null)
             {
-                try { damping = Mathf.Clamp(Sources.Damp(vessel.CoMD, Planetarium.GetUniversalTime()), 0.05f, 0.99f); }
-                catch (Exception) { damping = -1; }
+                try { humidity = Mathf.Clamp(Sources.Damp(vessel.CoMD, Planetarium.GetUniversalTime()), 0.05f, 0.99f); }
+                catch (Exception) { humidity = -1; }
             }
-            SmokeFlight.HostHumidity = damping;
+            SmokeFlight.HostHumidity = humidity;
         }
 
         // Every simulated step: the weather, then the simulated air's own step, timed.
@@ -345,12 +345,12 @@ namespace VolumetricExplosions
                         // acrossF is 20, toF is 40, mass is 0.5·40²·30 = 24000, and the free-fall
                         // time is sqrt(60/9.81) ≈ 2.47 s.
                         float reach0 = Mathf.Max(plan.reach, 3f);
-                        float higher = Mathf.Clamp(plan.tall, 1f, 150f);
+                        float tall = Mathf.Clamp(plan.tall, 1f, 150f);
                         float greys = Mathf.Max(plan.dust.r, Mathf.Max(plan.dust.g, plan.dust.b));
-                        float halfH = Mathf.Sqrt(2 * higher / 9.81f);
-                        float acrossF = Mathf.Min(reach0, 6f * higher);
+                        float fallTime = Mathf.Sqrt(2 * tall / 9.81f);
+                        float acrossF = Mathf.Min(reach0, 6f * tall);
                         float toF = 2f * acrossF;
-                        float mass = 0.5f * toF * toF * higher;
+                        float mass = 0.5f * toF * toF * tall;
                         // With razing data, mass is scaled by the razed area over half the square
                         // footprint, kept within 0.02–1. An area of 400 m² with toF 40 gives
                         // 800/1600 = 0.5.
@@ -359,18 +359,18 @@ namespace VolumetricExplosions
                         float kg = Tune.CollapseKg * mass * (Razing.Steel ? Tune.SteelDust : 1f);
                         // The time to fall: the game's own sinking time where it has
                         // one, the free fall from the building's height otherwise.
-                        float sinks = Mathf.Clamp(Razing.Sinks > 0.5f ? Razing.Sinks : halfH + 1.5f, 2f, 20f);
+                        float sinks = Mathf.Clamp(Razing.Sinks > 0.5f ? Razing.Sinks : fallTime + 1.5f, 2f, 20f);
                         // The air driven out from under it, from its weight over its
                         // footprint and the time it falls in.
-                        float across = Mathf.Max(acrossF, 0.6f * higher);
+                        float across = Mathf.Max(acrossF, 0.6f * tall);
                         // Continuing the example: sinks is 2.47 + 1.5 ≈ 3.97 s, across is max(20,
                         // 18) = 20, and roll is 24000/(1.85·3.97·400) ≈ 8.2 m/s, inside the 2–25
                         // clamp.
                         float roll = Mathf.Clamp(mass / (1.85f * sinks * across * across), 2f, 25f);
                         // The dust is laid 0.2 m above the surface point along up.
                         bool collapsed = flight.Thud(plan.body, plan.surfacePoint + plan.up * 0.2, across,
-                            kg, roll, true, sinks, mass, toF, higher);
-                        if (collapsed) Addon.Log("something " + (Razing.Steel ? "of steel " : "") + reach0.ToString("F0") + " m long and " + higher.ToString("F0") + " m high came down: " +
+                            kg, roll, true, sinks, mass, toF, tall);
+                        if (collapsed) Addon.Log("something " + (Razing.Steel ? "of steel " : "") + reach0.ToString("F0") + " m long and " + tall.ToString("F0") + " m high came down: " +
                             kg.ToString("F0") +
                             " kg of dust for the simulated air, as from " + acrossF.ToString("F0") + " m across, over " + sinks.ToString("F1") + " s (the game sinks it for " + Razing.Sinks.ToString("F1") + "), its air driven out at " + roll.ToString("F1") + " m/s");
                         // The tint changes only when something came down and the rubble is not
@@ -571,9 +571,9 @@ namespace VolumetricExplosions
         {
             // Cold comes from spilt oxidiser and escaped gas, each factor floored at 0, and is
             // logged below as megajoules. Mist is logged in kg after dividing by 1000.
-            float coldMass = Mathf.Max(Tune.VapourOxCold, 0f) * Mathf.Max(plan.spilt, 0f) + Mathf.Max(Tune.VapourGasCold, 0f) * Mathf.Max(plan.gasOut, 0f);
+            float coldJ = Mathf.Max(Tune.VapourOxCold, 0f) * Mathf.Max(plan.spilt, 0f) + Mathf.Max(Tune.VapourGasCold, 0f) * Mathf.Max(plan.gasOut, 0f);
             float mist = 1000f * Mathf.Clamp01(Tune.VapourMist) * Mathf.Max(plan.wet, 0f);
-            if (coldMass <= 0 && mist <= 0) return false;
+            if (coldJ <= 0 && mist <= 0) return false;
             // A vapour that is more than half light is not taken.
             if (plan.light > 0.5f * plan.vapour) return false;
             // The cloud radius grows as vapour to the power 0.3: 1000 kg with Size 1 gives
@@ -589,8 +589,8 @@ namespace VolumetricExplosions
             // only a log line.
             if (round >= ofBall) { Addon.Log(made + " taken by its fire: a fireball " + (2 * round).ToString("F0") + " m across, its ball " + (2 * ofBall).ToString("F0") + " m"); return true; }
             // The share of the cloud outside the fireball.
-            float mainly = 1f - round * round * round / (ofBall * ofBall * ofBall);
-            coldMass *= mainly; mist *= mainly;
+            float outside = 1f - round * round * round / (ofBall * ofBall * ofBall);
+            coldJ *= outside; mist *= outside;
             Vector3d up = plan.up;
             // The cloud drifts with 80% of the blast's velocity, flattened onto the ground plane
             // when on the ground.
@@ -599,8 +599,8 @@ namespace VolumetricExplosions
             // On the ground the cloud is laid 0.2 m above the surface point; otherwise it is laid
             // at the blast.
             bool took = flight.Vapour(plan.body, ground ? plan.surfacePoint + up * 0.2 : plan.world, wind,
-                reach, coldMass, mist, ground, coming, round);
-            if (took) Addon.Log(made + " for the simulated air: " + (coldMass / 1e6f).ToString("F1") + " MJ taken from the air, " + (mist / 1000f).ToString("F1") + " kg of fine drops, " + reach.ToString("F1") + " m round" + (ground ? ", on the ground" : "") + (coming ? ", in the blast's window" : "") + (round > 0 ? "; outside its fireball, " + (2 * round).ToString("F0") + " m across, which takes " + (100 * (1 - mainly)).ToString("F0") + "% of it" : ""));
+                reach, coldJ, mist, ground, coming, round);
+            if (took) Addon.Log(made + " for the simulated air: " + (coldJ / 1e6f).ToString("F1") + " MJ taken from the air, " + (mist / 1000f).ToString("F1") + " kg of fine drops, " + reach.ToString("F1") + " m round" + (ground ? ", on the ground" : "") + (coming ? ", in the blast's window" : "") + (round > 0 ? "; outside its fireball, " + (2 * round).ToString("F0") + " m across, which takes " + (100 * (1 - outside)).ToString("F0") + "% of it" : ""));
             return took;
         }
 
@@ -832,13 +832,13 @@ namespace VolumetricExplosions
                 if (flight.Lays(at, 0)) return 1;
                 // The length of going, compared with ArmoryFireStill, decides whether the fire
                 // counts as still or moving.
-                float spreadN = (float)going.magnitude;
+                float speed = (float)going.magnitude;
                 var armoryS = SmokeFlight.S;
                 // tubes needs the soot and tube settings on, and the simulation enabled, drawing
                 // in one pass, with HostOn.
                 bool tubes = Tune.ArmorySoot > 0.5f && Tune.ArmoryTubes > 0.5f && armoryS != null && armoryS.Enabled && armoryS.Draw
                     && armoryS.OnePass && SmokeFlight.HostOn;
-                if (Tune.ArmoryFires > 0.5f && spreadN < Tune.ArmoryFireStill)
+                if (Tune.ArmoryFires > 0.5f && speed < Tune.ArmoryFireStill)
                 {
                     // A fire standing still: its smoke column fed to the tubes where
                     // the settings ask for it, otherwise a fire in the window.
@@ -866,7 +866,7 @@ namespace VolumetricExplosions
                 float g = Mathf.Clamp01(grow);
                 // The rate rises from 0.055 to 0.35 per m² as speed reaches 30. Radius 1, speed 15
                 // and grow 1 give 0.2025·π ≈ 0.64, fed as about 28.6 of soot.
-                float mdot = Mathf.Lerp(0.055f, 0.35f, Mathf.Clamp01(spreadN / 30f)) * area * g;
+                float mdot = Mathf.Lerp(0.055f, 0.35f, Mathf.Clamp01(speed / 30f)) * area * g;
                 if (mdot <= 1e-4f) return 0;
                 // The radius passed to the tubes is held to 0.3–3.
                 return flight.Tubes.FeedSoot(id, body, at, going, 45f * mdot, Mathf.Clamp(radius, 0.3f, 3f)) ? 2 : 0;
@@ -1024,10 +1024,10 @@ namespace VolumetricExplosions
                 float area = Mathf.PI * radius * radius;
                 // The running share is clamped to 0–1. Being lit needs it above 0.02 and fire
                 // above 0.01.
-                float shine = Mathf.Clamp01(e.running);
+                float running = Mathf.Clamp01(e.running);
                 float mdot = Mathf.Max(e.amount, 0f);
                 Vector3 dir = (Vector3)e.going;
-                bool lit = e.kind == 2 && e.fire > 0.01f && shine > 0.02f;
+                bool lit = e.kind == 2 && e.fire > 0.01f && running > 0.02f;
                 if (lit && e.tint != 1 && NoOxygen())
                 {
                     // No oxygen to burn in: soot, no fire.
@@ -1041,16 +1041,16 @@ namespace VolumetricExplosions
                     // The lit rate comes from the length of going (full at 30) and the running
                     // share, not from amount: going 15 long, radius 1 and running 1 give about
                     // 0.64.
-                    float attach = Mathf.Lerp(0.055f, 0.35f, Mathf.Clamp01(dir.magnitude / 30f)) * area * shine;
+                    float litMdot = Mathf.Lerp(0.055f, 0.35f, Mathf.Clamp01(dir.magnitude / 30f)) * area * running;
                     if (e.tint == 1)
                     {
                         // A clean burn: white smoke and its fire.
-                        Puff(e.rim, dir, radius, 0f, 300f * attach, 0f, 3.8e6f * attach, Mathf.Clamp01(e.fire),
+                        Puff(e.rim, dir, radius, 0f, 300f * litMdot, 0f, 3.8e6f * litMdot, Mathf.Clamp01(e.fire),
                             e.id);
                     }
                     else
                     {
-                        Puff(e.rim, dir, radius, 45f * attach, 0f, 0f, 2.8e7f * attach,
+                        Puff(e.rim, dir, radius, 45f * litMdot, 0f, 0f, 2.8e7f * litMdot,
                             Mathf.Clamp01(e.fire), e.id);
                     }
                 }
