@@ -78,7 +78,7 @@ namespace VolumetricExplosions
             One one = new One();
             one.Key = key;
             one.Fine = fine;
-            one.Get = delegate { return (object)get(); };
+            one.Get = delegate { return get(); };
             one.Set = delegate(object v) { set((bool)v); };
             // Written lowercase, as settings.cfg holds booleans.
             one.Written = delegate { return get() ? "true" : "false"; };
@@ -97,7 +97,7 @@ namespace VolumetricExplosions
             One one = new One();
             one.Key = key;
             one.Fine = fine;
-            one.Get = delegate { return (object)get(); };
+            one.Get = delegate { return get(); };
             one.Set = delegate(object v) { set((float)v); };
             one.Written = delegate
             {

@@ -336,7 +336,7 @@ namespace VolumetricExplosions
                 return;
             }
             float tnt = power(s.fx);
-            Vector3d world = (Vector3d)go.transform.position;
+            Vector3d world = go.transform.position;
             string named = weapon != null ? weapon(s.fx) : null;
             bool fuel = named == "Fuel";
             bool shell = tnt < SmallBelow && !fuel;
