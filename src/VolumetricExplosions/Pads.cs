@@ -158,7 +158,7 @@ namespace VolumetricExplosions
             which = null;
             spill = 0f;
 
-            float reach = 0f, most = 0f;
+            float taken = 0f, most = 0f;
             Vector3 rim = e.rim;
             Vector3 stream = e.along;
 
@@ -192,29 +192,29 @@ namespace VolumetricExplosions
 
                 // The SmoothStep argument is clamped, so s below near gives 1. With the range 40
                 // to 160, s = 100 gives 0.5.
-                float unto = 1f - Mathf.SmoothStep(0f, 1f, (s - near) / (far - near));
+                float fade = 1f - Mathf.SmoothStep(0f, 1f, (s - near) / (far - near));
 
-                float signal = over * unto;
+                float signal = over * fade;
 
                 // Spill is the part that misses the grate. It is faded by travel and again by how
                 // far its landing point lies from the grate's centre.
-                float behind = Settings.TestFeed != 1f
-                    ? (1f - over) * unto
+                float spilt = Settings.TestFeed != 1f
+                    ? (1f - over) * fade
                         * (1f - Mathf.SmoothStep(0f, 1f, (on.magnitude - DeckFrom) / DeckFrom))
                     : 0f;
 
                 // The pad with the largest hit plus spill wins, so more spill can outweigh a
                 // bigger direct hit. On a tie the earlier pad stays.
-                if (signal + behind > most)
+                if (signal + spilt > most)
                 {
-                    most = signal + behind;
-                    reach = signal;
-                    spill = behind;
+                    most = signal + spilt;
+                    taken = signal;
+                    spill = spilt;
                     which = pad;
                 }
             }
 
-            return reach;
+            return taken;
         }
 
         /// The nearest pad facing the stream, and how near it is: 1 within 250m, fading to 0 at 400m.
@@ -231,8 +231,8 @@ namespace VolumetricExplosions
                 if (pad.grate == null) { continue; }
                 if (-Vector3.Dot(stream, pad.up) < 0.4f) { continue; }   // not the way the flame is going
 
-                float into = (pad.middle - rim).sqrMagnitude;
-                if (into < away) { away = into; which = pad; }
+                float sqrDistance = (pad.middle - rim).sqrMagnitude;
+                if (sqrDistance < away) { away = sqrDistance; which = pad; }
             }
 
             // A pad 325 m away gives InverseLerp 0.5, SmoothStep 0.5, and so reach 0.5.
