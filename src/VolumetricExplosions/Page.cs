@@ -263,7 +263,7 @@ namespace VolumetricExplosions
                 // part is current, the simple one after a heading.
                 One breeze = new One();
                 breeze.Key = "breeze";
-                breeze.Get = delegate { return (object)Settings.Breeze; };
+                breeze.Get = delegate { return Settings.Breeze; };
                 // The index is clamped to the words in Breezes.
                 breeze.Set = delegate(object v) { Settings.Breeze = Mathf.Clamp((int)v, 0, Breezes.Length - 1); };
                 // Clamped again, as the value may have come from the file.
