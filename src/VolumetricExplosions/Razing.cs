@@ -677,7 +677,6 @@ namespace VolumetricExplosions
                 {
                     return;
                 }
-                int started = 0;
                 for (int i = 0; i < all.Length; i++)
                 {
                     DestructibleBuilding b = all[i];
@@ -731,7 +730,6 @@ namespace VolumetricExplosions
                             building = b,
                             at = Time.time + distance / (1.2f * Mathf.Clamp(sound, 80f, 900f))
                         });
-                        started++;
                     }
                 }
             }
