@@ -346,7 +346,7 @@ namespace VolumetricExplosions
                         // time is sqrt(60/9.81) ≈ 2.47 s.
                         float reach0 = Mathf.Max(plan.reach, 3f);
                         float tall = Mathf.Clamp(plan.tall, 1f, 150f);
-                        float greys = Mathf.Max(plan.dust.r, Mathf.Max(plan.dust.g, plan.dust.b));
+                        float brightest = Mathf.Max(plan.dust.r, Mathf.Max(plan.dust.g, plan.dust.b));
                         float fallTime = Mathf.Sqrt(2 * tall / 9.81f);
                         float acrossF = Mathf.Min(reach0, 6f * tall);
                         float toF = 2f * acrossF;
@@ -376,7 +376,7 @@ namespace VolumetricExplosions
                         // The tint changes only when something came down and the rubble is not
                         // black. It is the rubble colour moved 40% toward a grey as bright as its
                         // brightest channel.
-                        if (collapsed && greys > 0.01f) SmokeFlight.HostDustTint = DustOf(Color.Lerp(plan.dust, new Color(greys, greys, greys, 1f), 0.4f));
+                        if (collapsed && brightest > 0.01f) SmokeFlight.HostDustTint = DustOf(Color.Lerp(plan.dust, new Color(brightest, brightest, brightest, 1f), 0.4f));
                     }
                     return true;
                 }

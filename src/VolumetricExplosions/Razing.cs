@@ -378,11 +378,11 @@ namespace VolumetricExplosions
                                  : j == 1 ? box.ay * box.ey
                                           : box.az * box.ez;
                     Vector3 along2 = Vector3.ProjectOnPlane(cand, up);
-                    float match = along2.magnitude;
-                    if (match > longest)
+                    float span = along2.magnitude;
+                    if (span > longest)
                     {
-                        longest = match;
-                        along = along2 / match;
+                        longest = span;
+                        along = along2 / span;
                     }
                 }
             }
